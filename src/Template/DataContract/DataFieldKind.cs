@@ -1,0 +1,18 @@
+namespace NetReporter.Template.DataContract;
+
+/// <summary>
+/// Unknown is the first member and therefore the default value, so an unset kind is never misread
+/// as a concrete type.
+/// </summary>
+public enum DataFieldKind
+{
+    Unknown,
+    Object,
+    Array,
+    String,
+    Number,
+    Integer,
+    Boolean,
+    Date,
+    DateTime,
+}
