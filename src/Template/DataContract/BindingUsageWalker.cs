@@ -121,7 +121,7 @@ internal sealed class BindingUsageWalker
         AnalyzeText(document.Subject, scope, "$.meta.document.subject");
         AnalyzeText(document.Creator, scope, "$.meta.document.creator");
         AnalyzeText(document.Producer, scope, "$.meta.document.producer");
-        AnalyzeText(document.Language, scope, "$.meta.document.language", usage: UsageKind.String, hint: DataFieldHint.TextValue);
+        AnalyzeText(document.Language, scope, "$.meta.document.language", usage: UsageKind.String, hint: DataFieldHint.Language);
         // All keywords share one path, so a repeated message from two keywords is reported once.
         foreach (string keyword in document.Keywords ?? Array.Empty<string>())
         {
@@ -322,7 +322,7 @@ internal sealed class BindingUsageWalker
             case HttpLinkNode link:
                 AnalyzeStyles(link.Styles, scope, path);
                 AnalyzeText(link.Text, scope, path + ".text");
-                AnalyzeText(link.Url, scope, path + ".url", usage: UsageKind.String, hint: DataFieldHint.LinkTarget);
+                AnalyzeText(link.Url, scope, path + ".url", usage: UsageKind.String, hint: DataFieldHint.Url);
                 break;
             case PageNumbersNode numbers:
                 AnalyzeText(numbers.Prefix, scope, path + ".prefix");
@@ -334,10 +334,10 @@ internal sealed class BindingUsageWalker
                 AnalyzeText(image.Alt, scope, path + ".alt");
                 break;
             case BarcodeNode barcode:
-                AnalyzeText(barcode.Value, scope, path + ".value", usage: UsageKind.String, hint: DataFieldHint.BarcodeData);
+                AnalyzeText(barcode.Value, scope, path + ".value", usage: UsageKind.String, hint: DataFieldHint.Barcode);
                 break;
             case Code2DNode code2D:
-                AnalyzeText(code2D.Value, scope, path + ".value", usage: UsageKind.String, hint: DataFieldHint.Code2DData);
+                AnalyzeText(code2D.Value, scope, path + ".value", usage: UsageKind.String, hint: DataFieldHint.QrCode);
                 break;
             case CheckboxNode checkbox:
                 AnalyzeText(checkbox.Value, scope, path + ".value", usage: UsageKind.Boolean);
@@ -460,7 +460,7 @@ internal sealed class BindingUsageWalker
         {
             // The merge key is a bare property of the row item; the resolver
             // reads it the same way.
-            AnalyzeText(group.By, loop, path + ".rows.group.by", usage: UsageKind.String, hint: DataFieldHint.RowProperty);
+            AnalyzeText(group.By, loop, path + ".rows.group.by", usage: UsageKind.String, hint: DataFieldHint.GroupKey);
             cellScope = DeclareSynthetic(loop, "group", SyntheticKind.Scalar, target: null, path + ".rows.group");
         }
 
@@ -672,7 +672,7 @@ internal sealed class BindingUsageWalker
         SiteObserver(new BindingSite(jsonPath, expression, node, loop));
     }
 
-    internal void Use(ShapeNode node, string path, string? format, UsageKind usage, DataFieldHint hint)
+    internal void Use(ShapeNode node, string path, string? format = null, UsageKind kind = UsageKind.None, DataFieldHint hint = DataFieldHint.None)
     {
         // Synthetic nodes get no usage, format or evidence.
         if (node.Synthetic != SyntheticKind.None)
@@ -691,9 +691,9 @@ internal sealed class BindingUsageWalker
         }
 
         // Only a sole binding reaches here with a usage other than None.
-        DataFieldKind evidence = usage switch
+        DataFieldKind evidence = kind switch
         {
-            UsageKind.Number => DataFieldKind.Number,
+            UsageKind.Number => DataFieldKind.Decimal,
             UsageKind.Boolean => DataFieldKind.Boolean,
             UsageKind.Date => DataFieldKind.Date,
             UsageKind.String => DataFieldKind.String,
@@ -701,7 +701,7 @@ internal sealed class BindingUsageWalker
         };
 
         // Unknown evidence is added as well, as every other usage is.
-        node.AddEvidence(evidence, DataFieldKindSource.Template);
+        node.AddEvidence(evidence, DataFieldKindSource.Usage);
         node.SetHint(hint);
     }
 
@@ -821,7 +821,7 @@ internal sealed class BindingUsageWalker
             ?? target.GetOrAddProperty(char.ToUpper(resolved[0], System.Globalization.CultureInfo.InvariantCulture) + resolved[1..]);
         node.AddUsage(usedAt);
         // Anything summed must be numeric.
-        node.AddEvidence(DataFieldKind.Number, DataFieldKindSource.Template);
+        node.AddEvidence(DataFieldKind.Decimal, DataFieldKindSource.Usage);
         return node;
     }
 

@@ -380,7 +380,7 @@ internal sealed class CSharpUsageAnalyzer
                 var items = receiver.GetOrAddItems();
                 // Without a selector, the items themselves must be numbers.
                 if ( arguments.Count == 0 ) // Sum() without selektoru: the collection is the numbers themselves.
-                    items.AddEvidence( DataFieldKind.Value );
+                    items.AddEvidence( DataFieldKind.Decimal );
                 foreach ( var argument in arguments )
                     EvalLambdaOrValue( argument.Expression, items, context, UsageKind.Number );
                 return null;
@@ -416,13 +416,13 @@ internal sealed class CSharpUsageAnalyzer
         {
             case SimpleLambdaExpressionSyntax lambda:
                 name = lambda.Parameter.Identifier.Text;
-                body = lambda.ExpressionBody ?? lambda.Block;
+                body = lambda.Body;
                 break;
             case ParenthesizedLambdaExpressionSyntax parenthesized:
                 // Only the first parameter is bound. In `(x, i) => …`, `x` is the item and `i`
                 // stays unknown.
                 name = parenthesized.ParameterList.Parameters.FirstOrDefault()?.Identifier.Text;
-                body = parenthesized.ExpressionBody ?? parenthesized.Block;
+                body = parenthesized.Body;
                 break;
             default:
                 // A plain argument takes the body usage only when the items are known.
@@ -498,7 +498,7 @@ internal sealed class CSharpUsageAnalyzer
                 }
                 else
                 {
-                    items.AddEvidence( DataFieldKind.Value );
+                    items.AddEvidence( DataFieldKind.Decimal );
                 }
 
                 return null;

@@ -13,4 +13,5 @@ public enum DataFieldHint
     QrCode,
     StyleName,
     Language,
+    CountValue,
 }

@@ -10,7 +10,7 @@ public enum DataFieldKind
     Object,
     Array,
     String,
-    Number,
+    Decimal,
     Integer,
     Boolean,
     Date,

@@ -32,14 +32,14 @@ internal sealed class SampleValueFactory
     /// </summary>
     public JsonNode? Create(DataField field, string name, string? parentName, int index) => field.Hint switch
     {
-        DataFieldHint.Image => "data:image/svg+xml;base64,"
+        DataFieldHint.ImageSource => "data:image/svg+xml;base64,"
                                + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(PlaceholderSvg)),
-        DataFieldHint.Url or DataFieldHint.DetailUrl => english ? "https://www.example.com" : "https://www.example.cz",
+        DataFieldHint.Url => english ? "https://www.example.com" : "https://www.example.cz",
         DataFieldHint.Barcode => Ean13,
-        DataFieldHint.Variant => field.ExampleValues.Count > 0 ? field.ExampleValues[index % field.ExampleValues.Count] : "base",
-        DataFieldHint.Culture => english ? "en-US" : "cs-CZ",
+        DataFieldHint.StyleName => field.ExampleValues.Count > 0 ? field.ExampleValues[index % field.ExampleValues.Count] : "base",
+        DataFieldHint.Language => english ? "en-US" : "cs-CZ",
         DataFieldHint.GroupKey => (english ? "Group " : "Skupina ") + (char)('A' + (index / 2) % 26),
-        DataFieldHint.Sortable => 1,
+        DataFieldHint.CountValue => 1,
         _ when field.ExampleValues.Count > 0 && (field.Kind is DataFieldKind.Unknown or DataFieldKind.String)
             => field.ExampleValues[index % field.ExampleValues.Count],
         _ => field.Kind switch

@@ -23,6 +23,10 @@ public sealed record TemplateDataContract(
     /// Gets the template culture for the source.
     /// </summary>
     public string? Culture { get; init; }
+    /// <summary>
+    /// Gets the distinct C# expressions (<c>{{# … }}</c>) of the template, in the order they first appear.
+    /// </summary>
+    public IReadOnlyList<CSharpExpressionUse> CSharpExpressions { get; init; } = [];
 
     /// <summary>
     /// Gets a value indicating if the template produced no error diagnostics.
@@ -59,6 +63,21 @@ public sealed record TemplateDataContract(
             foreach (DataField child in field.Properties.Reverse())
                 stack.Push(child);
         }
+    }
+
+    /// <summary>
+    /// A warning listing the template's C# expressions, which are compiled and run at render time;
+    /// null when the template has none.
+    /// </summary>
+    public Diagnostic? CreateCSharpExpressionsNote()
+    {
+        if (CSharpExpressions.Count == 0)
+            return null;
+
+        string list = string.Join(", ", CSharpExpressions.Select(e => $"'{e.Code.Trim()}' ({e.JsonPath})"));
+        return new Diagnostic(DiagnosticSeverity.Warning,
+            $"Šablona obsahuje C# výrazy ({CSharpExpressions.Count}), které se při renderu kompilují a spouštějí: {list}.",
+            CSharpExpressions[0].JsonPath);
     }
 
     /// <summary>
