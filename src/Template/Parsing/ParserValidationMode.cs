@@ -5,6 +5,13 @@ namespace NetReporter.Template.Parsing;
 /// </summary>
 public enum ParserValidationMode
 {
+    /// <summary>Unknown properties, unknown table cell properties and bad style values are errors.</summary>
     Strict,
+    /// <summary>Those diagnostics become warnings and the template still parses. Type, required and enum errors stay errors.</summary>
     Compat,
+    /// <summary>
+    /// The template tools' default. A strict parse that fails only on what Compat lowers would succeed in
+    /// Compat with the same diagnostics as warnings, so Auto is Compat.
+    /// </summary>
+    Auto = Compat,
 }

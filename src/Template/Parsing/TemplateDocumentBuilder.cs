@@ -1614,9 +1614,9 @@ internal sealed class TemplateDocumentBuilder
 				else
 				{
 					// This is the only place that reads _validationMode, which is why
-					// CheckTableCells and its callers are instance methods. Relaxed reports
+					// CheckTableCells and its callers are instance methods. Compat reports
 					// unknown cell properties as Warning, Strict as Error.
-					DiagnosticSeverity cellPropSeverity = _validationMode == ParserValidationMode.Relaxed
+					DiagnosticSeverity cellPropSeverity = _validationMode == ParserValidationMode.Compat
 						? DiagnosticSeverity.Warning : DiagnosticSeverity.Error;
 					string ignored = cellPropSeverity == DiagnosticSeverity.Warning ? " a ignoruje se" : string.Empty;
 					diags.Add(new Diagnostic(

@@ -554,9 +554,9 @@ public sealed class TemplateSchemaParser
         string path,
         string? nodeId)
     {
-        // Lenient mode lowers unknown properties to warnings. Type, required and enum errors stay
+        // Compat mode lowers unknown properties to warnings. Type, required and enum errors stay
         // errors in both modes.
-        var severity = _validationMode == ParserValidationMode.Lenient ? DiagnosticSeverity.Warning : DiagnosticSeverity.Error;
+        var severity = _validationMode == ParserValidationMode.Compat ? DiagnosticSeverity.Warning : DiagnosticSeverity.Error;
         // The code is chosen by matching the message text. Messages built in
         // ValidateObjectWithChildren contain "v této části schématu" and get NRP013, while node
         // messages get NRP012. Rewording either message changes the reported code.
