@@ -204,10 +204,11 @@ public sealed class IconCatalog : IIconCatalog
             }
         }
 
-        // 2) Náhradní varianta.
+        // 2) Náhradní varianta. Without a forced variant pass 1 already tried every variant an icon
+        // has, so there is nothing to substitute.
         foreach (var pack in candidates)
         {
-            if (!pack.TryGetIcon(key, out var icon))
+            if (forcedVariant == null || !pack.TryGetIcon(key, out var icon))
             {
                 continue;
             }
@@ -263,7 +264,7 @@ public sealed class IconCatalog : IIconCatalog
     private static string Describe(IReadOnlyList<IconPack> packs) =>
         string.Join(", ", packs.Select(p => (p.IsPro ? "Pro" : "Free") + " " + p.Version));
 
-    private static string PickDefaultVariant(IconDefinition icon)
+    private static string? PickDefaultVariant(IconDefinition icon)
     {
         foreach (var variant in BaseVariants)
         {
@@ -275,7 +276,7 @@ public sealed class IconCatalog : IIconCatalog
 
         // Used when no base variant exists. The ordinal first key wins, so {"thin","light"} gives
         // "light". An icon with no variants gives null.
-        return icon.Variants.Keys.OrderBy(k => k, StringComparer.Ordinal).FirstOrDefault()!;
+        return icon.Variants.Keys.OrderBy(k => k, StringComparer.Ordinal).FirstOrDefault();
     }
 
     private static IEnumerable<string> SubstituteVariants(string requested)

@@ -1256,7 +1256,7 @@ public sealed class TemplateRuntimeEngine
             return;
         }
 
-        if (icon.Status == IconLookupStatus.VariantFallback && icon.Message is not null)
+        if (icon.Status == IconLookupStatus.Approximated && icon.Message is not null)
         {
             // The warning points at .variant when a variant was given, otherwise at .version.
             _bindingDiags.Add(BindingDiagnostic.Warning(icon.Message, (node.Variant is not null ? path + ".variant" : path + ".version"), "NRP041"));
