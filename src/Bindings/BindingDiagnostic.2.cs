@@ -6,7 +6,7 @@ namespace NetReporter.Bindings;
 /// <param name="Severity">診断の重大度。</param>
 /// <param name="Message">診断メッセージ。</param>
 /// <param name="JsonPath">診断対象の JSON パス。</param>
-public sealed record BindingDiagnostic(BindingDiagSeverity Severity, string Message, string JsonPath)
+public sealed partial record BindingDiagnostic(BindingDiagSeverity Severity, string Message, string JsonPath)
 {
     /// <summary>
     /// This is an init-only property rather than a constructor parameter, so the plain Error and
@@ -28,8 +28,3 @@ public sealed record BindingDiagnostic(BindingDiagSeverity Severity, string Mess
         => new(BindingDiagSeverity.Warning, message, jsonPath) { Code = code };
 }
 
-/// <summary>
-/// Member order mirrors DiagnosticSeverity, but the two enums are separate types and need an
-/// explicit mapping.
-/// </summary>
-public enum BindingDiagSeverity { Info, Warning, Error }

@@ -17,7 +17,7 @@ public enum BindingDiagSeverity
 /// Záznam o nejednoznačnosti, chybě nebo varování při <i>vázání</i> stránky na data —
 /// závaznost, interpolacích, cyklických závislostech atp. Chyby samotných <i>datových zdrojů</i> jdou vždy jen výjimkou.
 /// </summary>
-public sealed record BindingDiagnostic(BindingDiagSeverity Severity, string Message, string JsonPath, string? Code = null);
+public sealed partial record BindingDiagnostic;
 
 internal static class BindingDiagnosticsFormat
 {

@@ -191,7 +191,7 @@ public sealed class BindingEvaluator : IBindingEvaluator
         JsonElement root;
         // A non-absolute path must name an entry in ctx.Locals. An unknown name fails the whole
         // path.
-        if (p.Root == PathRoot.Absolute)
+        if (p.Root == PathRoot.Root)
             root = ctx.RootJson;
         else if (!ctx.Locals.TryGetValue(p.RootName, out root))
         {

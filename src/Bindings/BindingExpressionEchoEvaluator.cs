@@ -78,7 +78,7 @@ public sealed class BindingExpressionEchoEvaluator : IBindingEvaluator
         var sb = new StringBuilder();
         // Absolute paths start with "$" and others with their local name. Indexes are written in
         // brackets, as in $.items[0].name.
-        sb.Append(path.Root == PathRoot.Absolute ? "$" : path.RootName);
+        sb.Append(path.Root == PathRoot.Root ? "$" : path.RootName);
         foreach (var step in path.Steps)
         {
             switch (step)

@@ -292,14 +292,14 @@ public static class BindingExpressionParser
                 return null;
             }
 
-            return new LiteralExpr(value, isNumber: false);
+            return new LiteralExpr(value, IsNumber: false);
         }
 
         if (NumberLiteral.IsMatch(text))
         {
             // A leading '+' is dropped, so "+5" is stored as "5". Forms such as ".5" or "1e3" do
             // not match and go on to Parse as a path.
-            return new LiteralExpr(text.TrimStart('+'), isNumber: true);
+            return new LiteralExpr(text.TrimStart('+'), IsNumber: true);
         }
 
         // Parse never returns null, so failure is detected by a growth in the diagnostic count.

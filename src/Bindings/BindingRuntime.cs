@@ -15,6 +15,15 @@ public sealed class BindingRuntime
         Cache = new TextTemplateCache();
     }
 
+    /// <summary>
+    /// Creates the runtime with the echo evaluator when bindings are rendered as their expressions,
+    /// else with <see cref="BindingEvaluator"/> capped at <paramref name="maxCSharpExpressions"/>.
+    /// </summary>
+    public BindingRuntime(bool renderBindingsAsExpressions, int maxCSharpExpressions)
+        : this(renderBindingsAsExpressions ? new BindingExpressionEchoEvaluator() : new BindingEvaluator(maxCSharpExpressions))
+    {
+    }
+
     /// <summary>Cache of parsed text bindings.</summary>
     public TextTemplateCache Cache { get; }
 

@@ -90,7 +90,7 @@ public sealed record IsdocInvoice
             // An explicit recap's VAT is taken as given. Otherwise the lines' own VAT is summed,
             // and only lines with no VAT of their own fall back to the rate.
             decimal vat = VatRecap?.FirstOrDefault(s => s.Rate == group.Key)?.Vat
-                          ?? (group.Any(l => l.Vat is not null)
+                          ?? (group.Any(l => l.VatAmount is not null)
                               ? group.Sum(IsdocAmounts.Vat)
                               : IsdocAmounts.Round(baseAmount * group.Key / 100m));
             // Only rates that occur on the lines are visited, so a recap pair for a rate no line

@@ -82,7 +82,7 @@ public static class IsdocWriter
         Content = ToBytes(invoice),
         MimeType = "application/xml",
         Description = "ISDOC " + IsdocAmounts.Clean(invoice.Number),
-        Relationship = PdfAttachmentRelationship.EmbeddedDocument,
+        Relationship = PdfAttachmentRelationship.Data,
     };
 
     /// <summary>The suggested file name for an invoice's ISDOC export, derived from its number.</summary>

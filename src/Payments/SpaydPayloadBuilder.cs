@@ -131,7 +131,7 @@ internal static class SpaydPayloadBuilder
 
         if (truncated)
         {
-            problems.Add(new PaymentQrProblem(property, $"Text byl zkrácen na {max} znaků (limit SPAYD).", blocking: false));
+            problems.Add(new PaymentQrProblem(property, $"Text byl zkrácen na {max} znaků (limit SPAYD).", Blocking: false));
         }
 
         // Truncation can expose trailing spaces. If nothing remains, the field is omitted.

@@ -626,7 +626,7 @@ public sealed class TemplateRuntimeEngine
     {
         ThrowIfCancellationRequested();
         JsonElement current;
-        if (p.Root == PathRootKind.Root)
+        if (p.Root == PathRoot.Root)
         {
             current = ctx.RootJson;
         }
@@ -1069,9 +1069,9 @@ public sealed class TemplateRuntimeEngine
     {
         var style = _styles.ResolveForNode(BindStyleRefs(qr, ctx, path));
         // Standard is trimmed and compared without case. Anything other than "Epc", including
-        // null, selects Eps.
+        // null, selects Spayd.
         bool epc = string.Equals(qr.Standard?.Trim(), "Epc", StringComparison.OrdinalIgnoreCase);
-        var standard = epc ? PaymentQrStandard.Epc : PaymentQrStandard.Eps;
+        var standard = epc ? PaymentQrStandard.Epc : PaymentQrStandard.Spayd;
 
         // Vyhodnotí jedno pole platby nad datovým kontextem uzlu; chybějící pole zůstane null.
         string? EvalPaymentDyn(string? text, string property) =>
@@ -1095,7 +1095,7 @@ public sealed class TemplateRuntimeEngine
             NotificationType = qr.NotificationType,
             NotificationAddress = EvalPaymentDyn(qr.NotificationAddress, "notificationAddress"),
             RetryDays = EvalPaymentDyn(qr.RetryDays, "retryDays"),
-            Crc32 = qr.Crc32 ?? 0,
+            Crc32 = qr.Crc32 ?? false,
             Purpose = EvalPaymentDyn(qr.Purpose, "purpose"),
         };
 
