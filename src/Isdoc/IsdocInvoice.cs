@@ -71,7 +71,7 @@ public sealed record IsdocInvoice
     public bool RoundPayable { get; init; }
 
     /// <summary>How the taxable supply was settled.</summary>
-    public IsdocPayment Payment { get; init; }
+    public IsdocPayment? Payment { get; init; }
 
     /// <summary>
     /// Validates the document, then computes its recap and totals, rounding per the policy above.

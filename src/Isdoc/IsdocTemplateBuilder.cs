@@ -267,7 +267,7 @@ internal static class IsdocTemplateBuilder
                 {
                     Description = description,
                     Quantity = quantity ?? 1m,
-                    UnitCode = Text(node.Unit, context, path + ".unit"),
+                    UnitCode = Text(node.Unit, context, path + ".unit") ?? "C62",
                     UnitPrice = unitPrice.Value,
                     VatRate = vatRate.Value,
                     BaseAmount = baseAmount,

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace NetReporter.Payments;
 
 /// <summary>Výsledek tvorby: řetězec pro QR kód a výčet problémů.</summary>
-internal sealed record PaymentQrResult(string Payload, IReadOnlyList<PaymentQrProblem> Problems);
+internal sealed record PaymentQrResult(string? Payload, IReadOnlyList<PaymentQrProblem> Problems);
 
 /// <summary>
 /// Vytvoří řetězec platebního QR kódu podle zvoleného standardu: EPC QR kód, jinak SPAYD.
