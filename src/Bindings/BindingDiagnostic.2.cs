@@ -27,4 +27,3 @@ public sealed partial record BindingDiagnostic(BindingDiagSeverity Severity, str
     public static BindingDiagnostic Warning(string message, string jsonPath, string code)
         => new(BindingDiagSeverity.Warning, message, jsonPath) { Code = code };
 }
-
