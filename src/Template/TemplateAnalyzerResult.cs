@@ -8,4 +8,4 @@ namespace NetReporter.Template;
 /// </summary>
 public sealed record TemplateAnalyzerResult(
     ParseResult<TemplateDocument> ParseResult,
-    TemplateVisualTree VisualTree);
+    TemplateVisualTree? VisualTree);
