@@ -13,7 +13,7 @@ public class DataContractTests
         {
           "version": "1.0",
           "meta": { "name": "Faktura", "culture": "cs-CZ" },
-          "page": { "size": "A4", "marginsMm": { "top": 15, "right": 15, "bottom": 15, "left": 15 } },
+          "page": { "size": "A4", "orientation": "Portrait", "marginsMm": { "top": 15, "right": 15, "bottom": 15, "left": 15 } },
           "styles": { "base": {} },
           "content": {
             "root": {
