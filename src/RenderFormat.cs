@@ -18,6 +18,12 @@ public enum RenderFormat
     /// <summary>SVG（QR/Barcode 等の静的図形向け）。</summary>
     Svg,
 
+    /// <summary>PNG, první stránka.</summary>
+    Png,
+
+    /// <summary>JPEG, první stránka.</summary>
+    Jpeg,
+
     /// <summary>WebP。ページごとに個別の画像ファイルとして返却される。ページ数 > 1 のとき ZIP にパッケージングされる（ファイル名は 1-始まり）。</summary>
     Webp
 }

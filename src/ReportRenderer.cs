@@ -685,8 +685,8 @@ public sealed class ReportRenderer : IReportRenderer
             PageCounter = pageCounter,
             PdfAConformance = options.PdfConformance switch
             {
-                PdfConformance.PdfA2b => PDFA_Conformance.PDFA_2B,
-                PdfConformance.PdfA3b => PDFA_Conformance.PDFA_3B,
+                PdfConformance.PdfA2B => PDFA_Conformance.PDFA_2B,
+                PdfConformance.PdfA3B => PDFA_Conformance.PDFA_3B,
                 _ => PDFA_Conformance.None
             }
         };

@@ -1,4 +1,5 @@
 using System.Globalization;
+using NetReporter.Styles;
 
 namespace NetReporter.Rendering;
 
@@ -65,4 +66,21 @@ internal static class TableLayout
             ? value
             : fallback;
     }
+
+    /// <summary>
+    /// Styl buňky s odsazením tabulky: deklarované <c>cell-padding</c> nahradí odsazení prvku
+    /// (Padding*); bez něj zůstane styl beze změny.
+    /// </summary>
+    public static ResolvedStyle WithCellPadding(ResolvedStyle style) =>
+        style.CellPaddingMm is null && style.CellPaddingTopMm is null && style.CellPaddingRightMm is null
+        && style.CellPaddingBottomMm is null && style.CellPaddingLeftMm is null
+            ? style
+            : style with
+            {
+                PaddingMm = style.CellPaddingMm,
+                PaddingTopMm = style.CellPaddingTopMm,
+                PaddingRightMm = style.CellPaddingRightMm,
+                PaddingBottomMm = style.CellPaddingBottomMm,
+                PaddingLeftMm = style.CellPaddingLeftMm,
+            };
 }

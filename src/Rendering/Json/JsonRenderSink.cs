@@ -814,10 +814,10 @@ internal sealed class JsonRenderSink : RenderSinkBase, IRenderSink
         // Nejdřív proto prochází stejný resolver jako PDF/DOCX/HTML, pak doplní legacy data/url/file detail.
         var resolved = resources.TryResolve(src, ResourceKind.Image,
             out _, out _);
-        // The shared resolver is asked first. Only an Unresolved outcome falls through to the
+        // The shared resolver is asked first. Only a NotHandled outcome falls through to the
         // data/url/file checks below. Any other outcome other than Resolved is reported as
         // "resolver-failed".
-        if (resolved != ResolveOutcome.Unresolved)
+        if (resolved != ResolveOutcome.NotHandled)
         {
             var available = resolved == ResolveOutcome.Resolved;
             // Resolver-handled sources are labelled "asset" when they parse as an asset reference
@@ -912,7 +912,7 @@ internal sealed class JsonRenderSink : RenderSinkBase, IRenderSink
             RequestedFormat = localFormat,
             ResolvedFormat = localFormat,
             Availability = exists ? "available" : "unavailable",
-            AvailabilityReason = probe == LocalImageProbe.Denied
+            AvailabilityReason = probe == LocalImageProbe.Disabled
                 ? "local-sources-disabled"
                 : exists ? "file-exists" : "file-not-found"
         };

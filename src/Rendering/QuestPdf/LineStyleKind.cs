@@ -10,4 +10,6 @@ internal enum LineStyleKind
     Dashed,
     Dotted,
     Double,
+    /// <summary>No line is drawn.</summary>
+    None,
 }

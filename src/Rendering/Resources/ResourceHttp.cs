@@ -44,6 +44,55 @@ internal static class ResourceHttp
     });
 
     /// <summary>
+    /// Stáhne zdroj daným klientem. Přesměrování (nejvýš <see cref="MaxRedirects"/>) jde znovu
+    /// týmž klientem, takže každý cíl projde stejnou kontrolou adresy jako první dotaz.
+    /// </summary>
+    internal static bool TryDownload(HttpClient client, Uri uri, long maxBytes, CancellationToken cancellationToken, out byte[] data, out string? error)
+    {
+        data = [];
+        for (var redirects = 0; ; redirects++)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, uri);
+            using var response = client.Send(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            if (IsRedirect(response.StatusCode) && response.Headers.Location is { } location)
+            {
+                uri = new Uri(uri, location);
+                if (redirects == MaxRedirects || uri.Scheme is not ("http" or "https"))
+                {
+                    error = "příliš mnoho přesměrování nebo přesměrování mimo http(s)";
+                    return false;
+                }
+
+                continue;
+            }
+
+            if (!response.IsSuccessStatusCode)
+            {
+                error = $"server vrátil {(int)response.StatusCode}";
+                return false;
+            }
+
+            using var stream = response.Content.ReadAsStream(cancellationToken);
+            using var buffer = new MemoryStream();
+            var chunk = new byte[81920];
+            int read;
+            while ((read = stream.Read(chunk)) > 0)
+            {
+                buffer.Write(chunk, 0, read);
+                if (buffer.Length > maxBytes)
+                {
+                    error = $"soubor je větší než {maxBytes / (1024 * 1024)} MB";
+                    return false;
+                }
+            }
+
+            data = buffer.ToArray();
+            error = null;
+            return true;
+        }
+    }
+
+    /// <summary>
     /// Only these five codes count as redirects; 300 and 304 do not.
     /// </summary>
     private static bool IsRedirect(HttpStatusCode status) => status

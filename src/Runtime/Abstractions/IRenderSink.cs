@@ -28,7 +28,7 @@ public interface IRenderSink
     void PageBreak(string? elementId = null);
     void PageNumbers(ResolvedStyle style, PageNumbersNode node, string? elementId = null);
     void Line(ResolvedStyle style, LineNode node, string? elementId = null);
-    void Text(ResolvedStyle style, string text, int? maxLines, string? elementId = null);
+    void Text(ResolvedStyle style, string text, int? maxLines = null, string? elementId = null);
     void HttpLink(ResolvedStyle style, string text, string url, string? elementId = null);
     void Image(ResolvedStyle style, string src, decimal? widthMm, decimal? heightMm, string? elementId = null);
     void Barcode(ResolvedStyle style, string value, string? format, bool? showValue, decimal? widthMm, decimal? heightMm, string? elementId = null);

@@ -12,8 +12,8 @@ public enum PipelineErrorCategory
     /// specific category.
     /// </summary>
     Unknown,
-    Cancelled,
-    Validation,
-    Runtime,
+    Canceled,
+    Template,
+    Render,
     Infrastructure,
 }

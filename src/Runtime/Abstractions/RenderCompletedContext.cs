@@ -17,4 +17,12 @@ public sealed record RenderCompletedContext( TimeSpan Duration, long OutputLengt
     /// Gets the number of diagnostics that were omitted from the BindingDiagnostics collection, if any.
     /// </summary>
     public int OmittedBindingDiagnostics { get; init; }
+    /// <summary>
+    /// Number of C# template expressions compiled in the process after this render.
+    /// </summary>
+    public int CompiledCSharpExpressions { get; init; }
+    /// <summary>
+    /// Number of C# template expressions this render compiled anew.
+    /// </summary>
+    public int NewCSharpExpressions { get; init; }
 }

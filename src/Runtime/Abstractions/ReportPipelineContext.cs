@@ -7,9 +7,9 @@ namespace NetReporter.Runtime.Abstractions;
 /// </summary>
 public sealed record ReportPipelineContext(
     string JobId,
-    string TemplateName,
-    string TemplateVersion,
-    string TemplateCulture,
+    string? TemplateName,
+    string? TemplateVersion,
+    string? TemplateCulture,
     DateTimeOffset TimestampUtc)
 {
 }
