@@ -412,8 +412,8 @@ public sealed class ReportRenderer : IReportRenderer
                     template.Meta,
                     resources,
                     realFontNames,
-                    needsHtmlFaces: format == RenderFormat.Html,
-                    cache: FontRegistry.Shared,
+                    forHtml: format == RenderFormat.Html,
+                    registry: FontRegistry.Shared,
                     logger: _logger,
                     cancellationToken: cancellationToken);
                 if (realFontNames.Count > 0)
