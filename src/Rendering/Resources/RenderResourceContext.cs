@@ -198,7 +198,10 @@ internal sealed class RenderResourceContext
             return false;
         }
 
-        if (RenderImageSourceHelper.TryGetDownloaded(source, out data))
+        // The cache is shared by the process. Downloads allowed to reach non-public addresses are
+        // kept under their own key, so a public-only render never gets them from the cache.
+        var cacheKey = Policy.AllowPrivateNetwork ? "private|" + source : source;
+        if (RenderImageSourceHelper.TryGetDownloaded(cacheKey, out data))
         {
             return true;
         }
@@ -209,7 +212,7 @@ internal sealed class RenderResourceContext
             return false;
         }
 
-        data = RenderImageSourceHelper.CacheDownloaded(source, data);
+        data = RenderImageSourceHelper.CacheDownloaded(cacheKey, data);
         return true;
     }
 
