@@ -193,7 +193,7 @@ internal sealed class RenderResourceContext
     public bool TryDownloadImage(string source, out byte[] data)
     {
         data = [];
-        if (!IsHttp(source, out var uri))
+        if (RemoteDenied || !IsHttp(source, out var uri))
         {
             return false;
         }
