@@ -5,9 +5,12 @@ namespace NetReporter.Template.Parsing;
 /// </summary>
 public enum ParserValidationMode
 {
-    /// <summary>Unknown properties, unknown table cell properties and bad style values are errors.</summary>
+    /// <summary>Unknown properties (of nodes, sub-objects, styles and table cells) and bad style or color values are errors.</summary>
     Strict,
-    /// <summary>Those diagnostics become warnings and the template still parses. Type, required and enum errors stay errors.</summary>
+    /// <summary>
+    /// Those diagnostics become warnings and the template still parses. Type, required and enum errors of node
+    /// properties and structural errors stay errors.
+    /// </summary>
     Compat,
     /// <summary>
     /// The template tools' default. A strict parse that fails only on what Compat lowers would succeed in
