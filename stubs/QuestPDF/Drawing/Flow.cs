@@ -130,7 +130,21 @@ internal sealed class TableElement : Element
 
     protected override IEnumerable<Element> Children => HeaderCells.Concat(Cells);
 
-    private int RowCount(List<TableCellElement> cells) => cells.Count == 0 ? 0 : cells.Max(c => (int)(c.RowIndex + c.Rows - 1));
+    private Dictionary<List<TableCellElement>, (int Rows, ILookup<uint, TableCellElement> ByRow)>? _index;
+
+    /// <summary>The number of rows and the cells by their first row, built once the table is complete.</summary>
+    private (int Rows, ILookup<uint, TableCellElement> ByRow) Index(List<TableCellElement> cells)
+    {
+        _index ??= new() { [HeaderCells] = default, [Cells] = default };
+        if (_index[cells].ByRow is null)
+            _index[cells] = (cells.Count == 0 ? 0 : cells.Max(c => (int)(c.RowIndex + c.Rows - 1)), cells.ToLookup(c => c.RowIndex));
+        return _index[cells];
+    }
+
+    private int RowCount(List<TableCellElement> cells) => Index(cells).Rows;
+
+    private IEnumerable<TableCellElement> CellsIn(List<TableCellElement> cells, int first, int last) =>
+        Enumerable.Range(first, last - first + 1).SelectMany(r => Index(cells).ByRow[(uint)r]);
 
     private float[] Widths(float width)
     {
@@ -142,14 +156,10 @@ internal sealed class TableElement : Element
     private (int Last, float[] Heights) Group(PageContext ctx, List<TableCellElement> cells, int first, float[] widths)
     {
         var last = first;
-        for (var changed = true; changed;)
-        {
-            changed = false;
-            foreach (var c in cells)
-                if (c.RowIndex >= first && c.RowIndex <= last && c.RowIndex + c.Rows - 1 > last) { last = (int)(c.RowIndex + c.Rows - 1); changed = true; }
-        }
+        for (var r = first; r <= last; r++)
+            foreach (var c in Index(cells).ByRow[(uint)r]) last = Math.Max(last, (int)(c.RowIndex + c.Rows - 1));
         var heights = new float[last - first + 1];
-        foreach (var c in cells.Where(c => c.RowIndex >= first && c.RowIndex <= last).OrderBy(c => c.Rows))
+        foreach (var c in CellsIn(cells, first, last).OrderBy(c => c.Rows))
         {
             var h = c.Measure(ctx, CellWidth(c, widths), Big).Height;
             var top = (int)c.RowIndex - first;
@@ -167,7 +177,7 @@ internal sealed class TableElement : Element
     private (float Header, List<(int First, int Last, float[] Heights)> Groups, bool Complete) Plan(PageContext ctx, float width, float height)
     {
         var widths = Widths(width);
-        var header = RowCount(HeaderCells) is var headerRows and > 0 ? Group(ctx, HeaderCells, 1, widths).Heights.Sum() : 0;
+        var header = RowCount(HeaderCells) > 0 ? Group(ctx, HeaderCells, 1, widths).Heights.Sum() : 0;
         var groups = new List<(int, int, float[])>();
         var y = header;
         var rows = RowCount(Cells);
@@ -210,9 +220,9 @@ internal sealed class TableElement : Element
         if (groups.Count == 0) _next = RowCount(Cells) + 1;
     }
 
-    private static void DrawCells(PageContext ctx, List<TableCellElement> cells, int first, float[] heights, float left, float top, float[] widths)
+    private void DrawCells(PageContext ctx, List<TableCellElement> cells, int first, float[] heights, float left, float top, float[] widths)
     {
-        foreach (var c in cells.Where(c => c.RowIndex >= first && c.RowIndex < first + heights.Length))
+        foreach (var c in CellsIn(cells, first, first + heights.Length - 1))
         {
             var row = (int)c.RowIndex - first;
             var x = left + widths.Take((int)c.ColumnIndex - 1).Sum();

@@ -85,7 +85,7 @@ internal sealed class TextElement : Element
             var typeface = FontManager.Resolve(families, weight, italic);
             Run Make(SKTypeface face, string text)
             {
-                var font = new SKFont(face, style.Size ?? 12) { Subpixel = true };
+                var font = new SKFont(face, style.Size ?? 12) { Subpixel = true, LinearMetrics = true, Hinting = SKFontHinting.None };
                 var m = font.Metrics;
                 var natural = m.Descent - m.Ascent;
                 var height = style.LineHeightFactor is { } f ? font.Size * f : natural + m.Leading;

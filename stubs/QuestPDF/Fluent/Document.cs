@@ -71,8 +71,6 @@ public static class DocumentExtensions
             Creation = DateTime.Now,
             Modified = DateTime.Now,
             PdfA = settings.PDFA_Conformance != PDFA_Conformance.None,
-            RasterDpi = 72,
-            EncodingQuality = 90,
         });
         Render(pages, (w, h) => pdf.BeginPage(w, h), () => pdf.EndPage());
         pdf.Close();
