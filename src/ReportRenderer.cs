@@ -412,8 +412,8 @@ public sealed class ReportRenderer : IReportRenderer
                     template.Meta,
                     resources,
                     realFontNames,
-                    needsHtmlFaces: format == RenderFormat.Html,
-                    cache: FontRegistry.Shared,
+                    forHtml: format == RenderFormat.Html,
+                    registry: FontRegistry.Shared,
                     logger: _logger,
                     cancellationToken: cancellationToken);
                 if (realFontNames.Count > 0)
@@ -685,8 +685,8 @@ public sealed class ReportRenderer : IReportRenderer
             PageCounter = pageCounter,
             PdfAConformance = options.PdfConformance switch
             {
-                PdfConformance.PdfA2b => PDFA_Conformance.PDFA_2B,
-                PdfConformance.PdfA3b => PDFA_Conformance.PDFA_3B,
+                PdfConformance.PdfA2B => PDFA_Conformance.PDFA_2B,
+                PdfConformance.PdfA3B => PDFA_Conformance.PDFA_3B,
                 _ => PDFA_Conformance.None
             }
         };
