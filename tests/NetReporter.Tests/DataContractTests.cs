@@ -126,7 +126,7 @@ public class DataContractTests
 
         TemplateDataValidationResult render = await tools.ValidateDataAsync(Utf8(Invoice), Utf8(sample.JsonData));
         Assert.True(render.IsValid, render.Error);
-        Assert.DoesNotContain(render.BindingDiagnostics, d => d.Severity != BindingDiagSeverity.Info);
+        Assert.DoesNotContain(render.BindingDiagnostics, d => d.Severity >= BindingDiagSeverity.Warning);
     }
 
     [Fact]
