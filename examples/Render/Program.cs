@@ -41,7 +41,7 @@ var options = new RenderOptions
     {
         foreach (var d in diagnostics)
         {
-            Console.Error.WriteLine($"{d.Severity} {d.Code} {d.JsonPath}: {d.Message}");
+            Console.Error.WriteLine($"{d.Severity}{(d.Code is null ? "" : " " + d.Code)} {d.JsonPath}: {d.Message}");
         }
 
         if (omitted > 0)

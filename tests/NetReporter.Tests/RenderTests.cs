@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using NetReporter.Bindings;
 using NetReporter.Runtime.Abstractions;
 using Xunit;
@@ -31,8 +33,10 @@ public class RenderTests
     public async Task Html_invoice_has_bound_values_rows_inline_svgs_watermark_and_missing_field_diagnostic()
     {
         IReadOnlyList<BindingDiagnostic> diagnostics = [];
-        var template = InvoiceTemplate().Replace("\"Vystaveno {{$.IssueDate}}", "\"Vystaveno {{$.IssueDate}} {{$.NoSuchField}}");
-        var html = await RenderText(template, InvoiceData, new RenderOptions
+        // The chart reads an array the data lacks.
+        var template = JsonNode.Parse(InvoiceTemplate())!;
+        template["content"]!["root"]!["items"]![4]!["source"] = "$.NoSuchItems";
+        var html = await RenderText(template.ToJsonString(), InvoiceData, new RenderOptions
         {
             Format = RenderFormat.Html,
             Watermark = "KOPIE",
@@ -45,12 +49,12 @@ public class RenderTests
             Assert.Contains(text, html);
         }
 
-        Assert.Equal(4, html.Split("<tr").Length - 1); // header, three items; the total row is in the table footer or body
+        Assert.Equal(5, html.Split("<tr").Length - 1); // header, three items, total
         Assert.Contains("data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(LogoPath)), html);
         // Chart, barcode, payment QR and checkbox are inline SVG images.
         Assert.True(html.Split("data:image/svg+xml;base64,").Length - 1 >= 4);
         Assert.DoesNotContain("html-debug", html);
-        Assert.Contains(diagnostics, d => d.JsonPath.Contains("dates") || d.Message.Contains("NoSuchField"));
+        Assert.Contains(diagnostics, d => d.JsonPath == "$.content.root.items[4].source" && d.Message.Contains("$.NoSuchItems"));
 
         var debug = await RenderText(InvoiceTemplate(), InvoiceData, new RenderOptions { Format = RenderFormat.Html, DebugMode = true });
         Assert.Contains("nr-debug-label", debug);
@@ -62,14 +66,22 @@ public class RenderTests
     public async Task Json_invoice_is_the_render_tree_with_sections_and_nodes()
     {
         using var doc = JsonDocument.Parse(await RenderText(InvoiceTemplate(), InvoiceData, new RenderOptions { Format = RenderFormat.Json }));
-        var root = doc.RootElement;
-        var json = root.GetRawText();
-        Assert.Equal(JsonValueKind.Object, root.ValueKind);
-        Assert.True(root.TryGetProperty("sections", out var sections) || root.TryGetProperty("Sections", out sections));
-        Assert.Equal(JsonValueKind.Object, sections.ValueKind);
-        foreach (var text in new[] { "Faktura 2026001", "Konzultace", "Školení", "Table", "Chart", "Barcode", "Checkbox" })
+        var content = doc.RootElement.GetProperty("sections").GetProperty("content");
+        var strings = new List<string>();
+        Collect(content, strings);
+        foreach (var text in new[] { "Faktura 2026001", "Konzultace", "Školení", "Table", "Chart", "Barcode", "PaymentQr", "Checkbox", "file-exists" })
         {
-            Assert.Contains(text, json);
+            Assert.Contains(text, strings);
+        }
+
+        static void Collect(JsonElement element, List<string> into)
+        {
+            switch (element.ValueKind)
+            {
+                case JsonValueKind.String: into.Add(element.GetString()!); break;
+                case JsonValueKind.Array: foreach (var item in element.EnumerateArray()) Collect(item, into); break;
+                case JsonValueKind.Object: foreach (var property in element.EnumerateObject()) Collect(property.Value, into); break;
+            }
         }
     }
 
@@ -168,17 +180,21 @@ public class RenderTests
         public void Dispose() => _listener.Close();
     }
 
-    private static string FindExampleDir()
+    /// <summary>examples/Render, found from this source file's path or above the test output directory.</summary>
+    private static string FindExampleDir([CallerFilePath] string sourceFile = "")
     {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+        foreach (var start in new[] { Path.GetDirectoryName(sourceFile), AppContext.BaseDirectory })
         {
-            var candidate = Path.Combine(dir.FullName, "examples", "Render");
-            if (File.Exists(Path.Combine(candidate, "invoice.json")))
+            for (var dir = string.IsNullOrEmpty(start) ? null : new DirectoryInfo(start); dir is not null; dir = dir.Parent)
             {
-                return candidate;
+                var candidate = Path.Combine(dir.FullName, "examples", "Render");
+                if (File.Exists(Path.Combine(candidate, "invoice.json")))
+                {
+                    return candidate;
+                }
             }
         }
 
-        throw new DirectoryNotFoundException("examples/Render not found above the test directory.");
+        throw new DirectoryNotFoundException("examples/Render not found.");
     }
 }
