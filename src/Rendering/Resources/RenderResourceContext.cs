@@ -12,11 +12,12 @@ namespace NetReporter.Rendering.Resources;
 internal sealed class RenderResourceContext
 {
     private readonly IReadOnlyList<IResourceResolver> _resolvers;
+    private readonly bool _allowHtmlImageAssets;
     private readonly CancellationToken _cancellationToken;
     private readonly ILogger _logger;
 
     /// <param name="resolvers">Registrované resolvery v pořadí, ve kterém se zkoušejí.</param>
-    /// <param name="allowQuestPdfNamedFonts">Písma smějí nést jména písem QuestPDF.</param>
+    /// <param name="allowQuestPdfNamedFonts">Písma smějí nést jména písem QuestPDF; tato verze ho nečte.</param>
     /// <param name="allowHtmlImageAssets">HTML výstup smí vložit obrázky, které dodá resolver.</param>
     /// <param name="policy">Politika zdrojů; null = výchozí volby renderu.</param>
     /// <param name="cancellationToken">Zrušení pro volání bez vlastního tokenu (stažení obrázku).</param>
@@ -30,8 +31,7 @@ internal sealed class RenderResourceContext
         ILogger? logger = null)
     {
         _resolvers = resolvers ?? [];
-        AllowQuestPdfNamedFonts = allowQuestPdfNamedFonts;
-        AllowHtmlImageAssets = allowHtmlImageAssets;
+        _allowHtmlImageAssets = allowHtmlImageAssets;
         Policy = policy ?? ResourcePolicy.From(new RenderOptions());
         _cancellationToken = cancellationToken;
         _logger = logger ?? NullLogger.Instance;
@@ -42,10 +42,6 @@ internal sealed class RenderResourceContext
             ResourcePolicy.From(options), cancellationToken, logger);
 
     public ResourcePolicy Policy { get; }
-
-    public bool AllowQuestPdfNamedFonts { get; }
-
-    public bool AllowHtmlImageAssets { get; }
 
     public bool HasResolver => _resolvers.Count > 0;
 
@@ -152,7 +148,7 @@ internal sealed class RenderResourceContext
         byte[] data;
         string? contentType = null;
         var outcome = TryResolve(source, ResourceKind.Image, out var resource, out _);
-        if (outcome == ResolveOutcome.Resolved && AllowHtmlImageAssets)
+        if (outcome == ResolveOutcome.Resolved && _allowHtmlImageAssets)
         {
             data = resource!.Data;
             contentType = resource.ContentType;
