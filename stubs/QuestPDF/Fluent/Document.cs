@@ -60,7 +60,7 @@ public static class DocumentExtensions
         var settings = document.GetSettings();
         var pages = Compose(document);
         using var output = new SKManagedWStream(stream, disposeManagedStream: false);
-        using var pdf = SKDocument.CreatePdf(output, new SKDocumentPdfMetadata
+        using var pdf = SKDocument.CreatePdf(output, new SKDocumentPdfMetadata(SKDocumentPdfMetadata.DefaultRasterDpi, SKDocumentPdfMetadata.DefaultEncodingQuality)
         {
             Title = metadata.Title,
             Author = metadata.Author,
