@@ -191,6 +191,7 @@ internal sealed class BorderElement : Container
     }
 }
 
+/// <summary>A shadow around the box, drawn outside it so it never covers what lies under the box.</summary>
 internal sealed class ShadowElement(BoxShadowStyle shadow) : Container
 {
     public override void Draw(PageContext ctx, SKRect r)
@@ -202,7 +203,10 @@ internal sealed class ShadowElement(BoxShadowStyle shadow) : Container
             var box = r;
             box.Offset(shadow.OffsetX, shadow.OffsetY);
             box.Inflate(shadow.Spread, shadow.Spread);
+            canvas.Save();
+            canvas.ClipRect(r, SKClipOperation.Difference);
             canvas.DrawRect(box, paint);
+            canvas.Restore();
         }
         base.Draw(ctx, r);
     }
