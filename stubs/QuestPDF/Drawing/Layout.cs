@@ -110,7 +110,7 @@ internal sealed class PaddingElement(float left, float top, float right, float b
         base.Draw(ctx, Rect(r.Left + left, r.Top + top, Math.Max(r.Width - left - right, 0), Math.Max(r.Height - top - bottom, 0)));
 }
 
-/// <summary>Width and Height are exact, MinHeight a minimum. Content a fixed height cannot hold is cut.</summary>
+/// <summary>Width and Height are exact, MinHeight a minimum. Content a fixed height cannot hold is left out.</summary>
 internal sealed class SizeElement(float? width, float? height, float? minHeight) : Container
 {
     public override Plan Measure(PageContext ctx, float w, float h)
@@ -123,14 +123,7 @@ internal sealed class SizeElement(float? width, float? height, float? minHeight)
         return ph > h + Eps ? Plan.Wrap : new(width ?? p.Width, ph, p.Fit);
     }
 
-    public override void Draw(PageContext ctx, SKRect r)
-    {
-        var canvas = ctx.Canvas;
-        canvas?.Save();
-        if (height is not null) canvas?.ClipRect(Rect(r.Left, r.Top, width ?? r.Width, height.Value));
-        base.Draw(ctx, Rect(r.Left, r.Top, width ?? r.Width, height ?? r.Height));
-        canvas?.Restore();
-    }
+    public override void Draw(PageContext ctx, SKRect r) => base.Draw(ctx, Rect(r.Left, r.Top, width ?? r.Width, height ?? r.Height));
 }
 
 /// <summary>Places the child at its natural size; a null factor leaves that direction as offered.</summary>
