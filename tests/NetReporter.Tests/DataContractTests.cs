@@ -40,7 +40,7 @@ public class DataContractTests
                     }
                   }
                 },
-                { "type": "Text", "text": "Celkem: {{# Sum(Root.Items, \"Price\") }}" }
+                { "type": "Text", "text": "Celkem: {{# Sum(root.Items, \"Price\") }}" }
               ]
             }
           }
@@ -61,8 +61,8 @@ public class DataContractTests
                 { "type": "HttpLink", "text": "web", "url": "{{$.Web}}" },
                 { "type": "Barcode", "value": "{{$.Ean}}" },
                 { "type": "Text", "text": "x", "styleRef": "{{$.Variant}}", "visibleIf": "{{$.ShowX}}" },
-                { "type": "Text", "text": "{{# Root.Lines.Where(l => l.Done).Count() }}" },
-                { "type": "Text", "text": "{{# Root.Lines.Where((l, i) => l.Hours > 2).Count() }}" },
+                { "type": "Text", "text": "{{# root.Lines.Where(l => l.Done).Count() }}" },
+                { "type": "Text", "text": "{{# root.Lines.Where((l, i) => l.Hours > 2).Count() }}" },
                 {
                   "type": "Table",
                   "columns": [ { "key": "name", "header": "Name" }, { "key": "amount", "header": "Amount" } ],
@@ -100,8 +100,8 @@ public class DataContractTests
         Assert.Equal("date", (string?)schema["properties"]!["IssueDate"]!["format"]);
         Assert.Equal("number", (string?)schema["properties"]!["Items"]!["items"]!["properties"]!["Price"]!["type"]);
 
-        Assert.Equal("Sum(Root.Items, \"Price\")", Assert.Single(contract.CSharpExpressions).Code);
-        Assert.Contains("Sum(Root.Items", contract.CreateCSharpExpressionsNote()!.Message);
+        Assert.Equal("Sum(root.Items, \"Price\")", Assert.Single(contract.CSharpExpressions).Code);
+        Assert.Contains("Sum(root.Items", contract.CreateCSharpExpressionsNote()!.Message);
     }
 
     [Fact]
@@ -158,7 +158,7 @@ public class DataContractTests
     public void TemplateWithoutExpressionsOrUnparsable_GivesNoNoteAndAnEmptyContract()
     {
         var analyzer = new TemplateDataContractAnalyzer();
-        Assert.Null(analyzer.Analyze(Invoice.Replace("{{# Sum(Root.Items, \\\"Price\\\") }}", "")).CreateCSharpExpressionsNote());
+        Assert.Null(analyzer.Analyze(Invoice.Replace("{{# Sum(root.Items, \\\"Price\\\") }}", "")).CreateCSharpExpressionsNote());
 
         TemplateDataContract broken = analyzer.Analyze("{ not json");
         Assert.False(broken.IsComplete);
