@@ -578,15 +578,14 @@ public sealed class QuestPdfRenderSink : RenderSinkBase, IRenderSink
         AddToParent(container =>
         {
             container = ApplyStyle(container, style);
-            // Every variant except "Plain" draws the check mark, including a null or blank
-            // variant.
-            var withMark = !string.Equals(variant?.Trim(), "Plain", StringComparison.OrdinalIgnoreCase);
+            // Every variant except "Plain" draws the frame, including a null or blank variant.
+            var bordered = !string.Equals(variant?.Trim(), "Plain", StringComparison.OrdinalIgnoreCase);
             // With no size given, the box is 1.2 × the font size in points. Without a font size,
             // 10 is used, giving 12 pt.
             var size = sizeMm is { } s ? MmToPoints(s) : (float)((style.FontSize ?? 10) * 1.2m);
             container = container.Width(size).Height(size);
 
-            var svg = RenderCheckboxSvg(isChecked, withMark, style.Color, size);
+            var svg = RenderCheckboxSvg(isChecked, bordered, style.Color, size);
             container.Svg(svg);
         });
     }
