@@ -127,6 +127,8 @@ internal sealed class TableElement : Element
     public readonly List<float> ColumnWeights = [];
     public readonly List<TableCellElement> HeaderCells = [], Cells = [];
     private int _next = 1;
+    private readonly HashSet<TableCellElement> _done = [];
+    private (PageContext Context, int Page, int Row)? _moved;
 
     protected override IEnumerable<Element> Children => HeaderCells.Concat(Cells);
 
@@ -159,7 +161,7 @@ internal sealed class TableElement : Element
         for (var r = first; r <= last; r++)
             foreach (var c in Index(cells).ByRow[(uint)r]) last = Math.Max(last, (int)(c.RowIndex + c.Rows - 1));
         var heights = new float[last - first + 1];
-        foreach (var c in CellsIn(cells, first, last).OrderBy(c => c.Rows))
+        foreach (var c in CellsIn(cells, first, last).Where(c => !_done.Contains(c)).OrderBy(c => c.Rows))
         {
             var h = c.Measure(ctx, CellWidth(c, widths), Big).Height;
             var top = (int)c.RowIndex - first;
@@ -173,8 +175,11 @@ internal sealed class TableElement : Element
     private static float CellWidth(TableCellElement c, float[] widths) =>
         widths.Skip((int)c.ColumnIndex - 1).Take((int)c.Columns).Sum();
 
-    /// <summary>The header height, and the rows from the next one that fit under it.</summary>
-    private (float Header, List<(int First, int Last, float[] Heights)> Groups, bool Complete) Plan(PageContext ctx, float width, float height)
+    /// <summary>
+    /// The header height and the rows from the next one that fit under it. Rows taller than a page
+    /// are split: their cells continue page by page.
+    /// </summary>
+    private (float Header, List<(int First, int Last, float[] Heights)> Groups, bool Complete, bool Split) Plan(PageContext ctx, float width, float height)
     {
         var widths = Widths(width);
         var header = RowCount(HeaderCells) > 0 ? Group(ctx, HeaderCells, 1, widths).Heights.Sum() : 0;
@@ -185,30 +190,68 @@ internal sealed class TableElement : Element
         while (row <= rows)
         {
             var (last, heights) = Group(ctx, Cells, row, widths);
-            if (y + heights.Sum() > height + Eps) break;
+            if (y + heights.Sum() > height + Eps)
+            {
+                if (groups.Count > 0) break;
+                // Rows that would fit on a fresh page move there (once); taller ones split here.
+                var movedBefore = _moved is (var c, var n, var movedRow) && c == ctx && movedRow == row && n < ctx.PageNumber;
+                if (!movedBefore && header + heights.Sum() <= ctx.ContentHeight + Eps)
+                {
+                    if (_moved?.Context != ctx || _moved?.Row != row) _moved = (ctx, ctx.PageNumber, row);
+                    break;
+                }
+                groups.Add((row, last, heights));
+                return (header, groups, false, true);
+            }
             groups.Add((row, last, heights));
             y += heights.Sum();
             row = last + 1;
         }
-        return (header, groups, row > rows);
+        return (header, groups, row > rows, false);
     }
+
+    /// <summary>The cells of a splitting row group, each cut to the space left on the page.</summary>
+    private IEnumerable<(TableCellElement Cell, SKRect Rect)> SplitCells(int first, float[] heights, SKRect r, float[] widths) =>
+        CellsIn(Cells, first, first + heights.Length - 1).Where(c => !_done.Contains(c)).Select(c =>
+        {
+            var row = (int)c.RowIndex - first;
+            var y = heights.Take(row).Sum();
+            var h = Math.Min(heights.Skip(row).Take((int)c.Rows).Sum(), r.Height - y);
+            return (c, SKRect.Create(r.Left + widths.Take((int)c.ColumnIndex - 1).Sum(), r.Top + y, CellWidth(c, widths), h));
+        }).Where(x => x.Item2.Height > 0);
 
     public override Plan Measure(PageContext ctx, float width, float height)
     {
-        var (header, groups, complete) = Plan(ctx, width, height);
+        var (header, groups, complete, split) = Plan(ctx, width, height);
         if (header > height + Eps || (groups.Count == 0 && !complete)) return Drawing.Plan.Wrap;
-        return new(width, header + groups.Sum(g => g.Heights.Sum()), complete ? Fit.Full : Fit.Partial);
+        if (!split) return new(width, header + groups.Sum(g => g.Heights.Sum()), complete ? Fit.Full : Fit.Partial);
+        var widths = Widths(width);
+        return SplitCells(groups[0].First, groups[0].Heights, SKRect.Create(0, header, width, height - header), widths)
+            .Any(x => x.Cell.Measure(ctx, x.Rect.Width, x.Rect.Height).Fit != Fit.Wrap) ? new(width, height, Fit.Partial) : Drawing.Plan.Wrap;
     }
 
     public override void Draw(PageContext ctx, SKRect r)
     {
-        var (header, groups, _) = Plan(ctx, r.Width, r.Height);
+        var (header, groups, _, split) = Plan(ctx, r.Width, r.Height);
         if (header > r.Height + Eps || (groups.Count == 0 && _next <= RowCount(Cells))) return;
         var widths = Widths(r.Width);
         if (RowCount(HeaderCells) > 0)
         {
             DrawCells(ctx, HeaderCells, 1, Group(ctx, HeaderCells, 1, widths).Heights, r.Left, r.Top, widths);
             foreach (var c in HeaderCells) c.Reset(false);
+        }
+        if (split)
+        {
+            var (first, last, heights) = groups[0];
+            foreach (var (cell, rect) in SplitCells(first, heights, SKRect.Create(r.Left, r.Top + header, r.Width, r.Height - header), widths).ToList())
+            {
+                var p = cell.Measure(ctx, rect.Width, rect.Height);
+                if (p.Fit == Fit.Wrap) continue;
+                cell.Draw(ctx, rect);
+                if (p.Fit == Fit.Full) _done.Add(cell);
+            }
+            if (CellsIn(Cells, first, last).All(_done.Contains)) _next = last + 1;
+            return;
         }
         var y = r.Top + header;
         foreach (var (first, last, heights) in groups)
@@ -222,7 +265,7 @@ internal sealed class TableElement : Element
 
     private void DrawCells(PageContext ctx, List<TableCellElement> cells, int first, float[] heights, float left, float top, float[] widths)
     {
-        foreach (var c in CellsIn(cells, first, first + heights.Length - 1))
+        foreach (var c in CellsIn(cells, first, first + heights.Length - 1).Where(c => !_done.Contains(c)))
         {
             var row = (int)c.RowIndex - first;
             var x = left + widths.Take((int)c.ColumnIndex - 1).Sum();
@@ -234,6 +277,8 @@ internal sealed class TableElement : Element
     public override void Reset(bool all)
     {
         _next = 1;
+        _done.Clear();
+        _moved = null;
         base.Reset(all);
     }
 }

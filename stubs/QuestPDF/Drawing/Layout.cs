@@ -1,7 +1,7 @@
 // A stand-in for QuestPDF, which the package feed does not serve (see the README).
 // The plain top-down layout: every element measures itself in the space offered (fits fully,
 // fits partly and continues on the next page, or does not fit at all) and draws what fits,
-// remembering how far it got. Accepted and ignored: SemanticImage tags.
+// remembering how far it got.
 using QuestPDF.Infrastructure;
 using SkiaSharp;
 
