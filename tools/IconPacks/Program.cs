@@ -3,7 +3,7 @@ using System.IO.Compression;
 using System.Text;
 using NetReporter.Icons;
 
-// Makes the packs src/icons/ embeds from the tarballs `npm pack` gives:
+// Makes the packs src/icons/ embeds from the tarballs `npm pack` gives (make.sh runs it):
 //   IconPacks <fontawesome-free.tgz> <twemoji-svg.tgz> <output folder>
 // The FontAwesome pack goes to fa-free-<version>.pack.gz (IconPack.Save), the emoji to
 // twemoji-<version>.nrep.gz (EmojiPack.Write, keyed by the SVG file name).
@@ -19,14 +19,9 @@ using (var tarball = File.OpenRead(args[0]))
     icons = IconPackBuilder.FromFontAwesomePackage(tarball);
 }
 var iconFile = Path.Combine(args[2], $"fa-{icons.Edition}-{icons.Version}.pack.gz");
-using (var saved = new MemoryStream())
+using (var output = File.Create(iconFile))
 {
-    icons.Save(saved);
-    // Save compresses at the Optimal level; the same JSON is stored again at the smallest size.
-    saved.Position = 0;
-    using var json = new GZipStream(saved, CompressionMode.Decompress);
-    using var output = new GZipStream(File.Create(iconFile), CompressionLevel.SmallestSize);
-    json.CopyTo(output);
+    icons.Save(output);
 }
 Console.WriteLine($"{iconFile}: {icons.Count} icons, {new FileInfo(iconFile).Length} bytes");
 
