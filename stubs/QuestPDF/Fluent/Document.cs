@@ -53,14 +53,17 @@ public static class DocumentExtensions
         ((DocumentContainer)container).Pages.Add(page);
     }
 
-    /// <summary>Writes the PDF to <paramref name="stream"/> and leaves it open.</summary>
+    /// <summary>
+    /// Writes the PDF to <paramref name="stream"/> and leaves it open. SkiaSharp's PDF/A mode
+    /// writes PDF/A-2b; PDF/A-3b (2b that may carry attachments) gets part 3 in the XMP metadata.
+    /// </summary>
     public static void GeneratePdf(this IDocument document, Stream stream)
     {
         var metadata = document.GetMetadata();
         var settings = document.GetSettings();
         var pages = Compose(document);
-        using var output = new SKManagedWStream(stream, disposeManagedStream: false);
-        using var pdf = SKDocument.CreatePdf(output, new SKDocumentPdfMetadata(SKDocumentPdfMetadata.DefaultRasterDpi, SKDocumentPdfMetadata.DefaultEncodingQuality)
+        using var buffer = new MemoryStream();
+        using (var pdf = SKDocument.CreatePdf(buffer, new SKDocumentPdfMetadata(SKDocumentPdfMetadata.DefaultRasterDpi, SKDocumentPdfMetadata.DefaultEncodingQuality)
         {
             Title = metadata.Title,
             Author = metadata.Author,
@@ -71,9 +74,15 @@ public static class DocumentExtensions
             Creation = DateTime.Now,
             Modified = DateTime.Now,
             PdfA = settings.PDFA_Conformance != PDFA_Conformance.None,
-        });
-        Render(pages, (w, h) => pdf.BeginPage(w, h), () => pdf.EndPage());
-        pdf.Close();
+        }))
+        {
+            Render(pages, (w, h) => pdf.BeginPage(w, h), () => pdf.EndPage());
+            pdf.Close();
+        }
+        var bytes = buffer.ToArray();
+        var part = bytes.AsSpan().IndexOf("<pdfaid:part>2<"u8);
+        if (settings.PDFA_Conformance == PDFA_Conformance.PDFA_3B && part >= 0) bytes[part + 13] = (byte)'3';
+        stream.Write(bytes);
     }
 
     /// <summary>One SVG document per page.</summary>

@@ -1,7 +1,6 @@
 // A stand-in for QuestPDF, which the package feed does not serve (see the README).
 // The document model: units, output settings, metadata, sizes and images.
-// Accepted and ignored: DocumentMetadata.Language (the PDF writer has no field for it), and the
-// PDF/A flavour (PDFA_2B and PDFA_3B both ask SkiaSharp for its one PDF/A mode).
+// Accepted and ignored: DocumentMetadata.Language (the PDF writer has no field for it).
 using SkiaSharp;
 
 namespace QuestPDF.Infrastructure;
