@@ -9,4 +9,3 @@ npm pack --silent --pack-destination "$tmp" @fortawesome/fontawesome-free@7.3.1 
 mkdir -p src/icons
 rm -f src/icons/fa-free-* src/icons/twemoji*
 dotnet run --project tools/IconPacks -- "$tmp"/fortawesome-fontawesome-free-*.tgz "$tmp"/twemoji-svg-*.tgz src/icons
-ls -l src/icons
