@@ -28,7 +28,7 @@ public static class TextTemplateParser
 
             literal.Append(text, i, open - i);
             var csharp = text.AsSpan(open + 2).TrimStart().StartsWith("#");
-            var close = csharp ? FindCSharpEnd(text, open + 2) : FindEnd(text, open + 2);
+            var close = FindEnd(text, open + 2, csharp);
             if (close < 0)
             {
                 // An unclosed binding stays visible as text.
@@ -67,27 +67,11 @@ public static class TextTemplateParser
         return new TextTemplate(segments) { ParseDiagnostics = diags };
     }
 
-    /// <summary>Index of the closing "}}" of a plain binding (quotes skipped), or -1.</summary>
-    private static int FindEnd(string text, int start)
-    {
-        var quote = '\0';
-        for (var i = start; i < text.Length; i++)
-        {
-            var c = text[i];
-            if (quote != '\0')
-            {
-                if (c == '\\') i++;
-                else if (c == quote) quote = '\0';
-            }
-            else if (c is '"' or '\'') quote = c;
-            else if (c == '}' && i + 1 < text.Length && text[i + 1] == '}') return i;
-        }
-
-        return -1;
-    }
-
-    /// <summary>Index of the "}}" that closes a C# body: outside string/char literals and unmatched braces, or -1.</summary>
-    private static int FindCSharpEnd(string text, int start)
+    /// <summary>
+    /// Index of the closing "}}" outside string/char literals, or -1; in a C# body (<paramref name="csharp"/>)
+    /// also outside unmatched braces.
+    /// </summary>
+    private static int FindEnd(string text, int start, bool csharp)
     {
         var depth = 0;
         var quote = '\0';
@@ -100,7 +84,7 @@ public static class TextTemplateParser
                 else if (c == quote) quote = '\0';
             }
             else if (c is '"' or '\'') quote = c;
-            else if (c == '{') depth++;
+            else if (csharp && c == '{') depth++;
             else if (c == '}' && depth > 0) depth--;
             else if (c == '}' && i + 1 < text.Length && text[i + 1] == '}') return i;
         }
