@@ -1,9 +1,14 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 using NetReporter.Bindings;
+using NetReporter.Rendering;
+using NetReporter.Runtime;
 using NetReporter.Runtime.Abstractions;
+using NetReporter.Styles;
 using Xunit;
 
 namespace NetReporter.Tests;
@@ -93,7 +98,7 @@ public class PdfOutputTests
         var header = Run("pdftotext", "-bbox", "-f", "1", "-l", "1", pdf, "-").Split('\n').First(l => l.Contains(">Hlavička<"));
         Assert.Contains("xMin=\"85.03", header);
         var footer = Run("pdftotext", "-bbox", "-f", "1", "-l", "1", pdf, "-").Split('\n').First(l => l.Contains(">Patička<"));
-        Assert.InRange(double.Parse(footer.Split("yMax=\"")[1].Split('"')[0], System.Globalization.CultureInfo.InvariantCulture), 500, 595 - 70.87);
+        Assert.InRange(double.Parse(footer.Split("yMax=\"")[1].Split('"')[0], CultureInfo.InvariantCulture), 500, 595 - 70.87);
     }
 
     [Fact]
@@ -115,15 +120,19 @@ public class PdfOutputTests
         Assert.DoesNotContain("HLAVICKOVY", PageText(pdf, 2) + PageText(pdf, 3));
     }
 
-    [Fact]
-    public async Task Letterhead_that_is_not_a_pdf_gives_a_diagnostic_and_the_plain_report()
+    [Theory]
+    [InlineData(false, "%PDF-")] // refused when loaded
+    [InlineData(true, "trailer")] // starts like a PDF, so qpdf fails and the operation runs again without it
+    public async Task Letterhead_that_is_not_a_pdf_gives_a_diagnostic_and_the_plain_report(bool pdfHeader, string reason)
     {
+        var letterhead = Path.Combine(Dir, Guid.NewGuid() + ".pdf");
+        await File.WriteAllTextAsync(letterhead, pdfHeader ? "%PDF-1.4\ngarbage\n" : "plain text");
         IReadOnlyList<BindingDiagnostic> diagnostics = [];
-        var pdf = await Render(Invoice(edit: t => t["page"]!["letterhead"] = new JsonObject { ["src"] = Path.Combine(ExampleDir, "logo.png") }),
+        var pdf = await Render(Invoice(edit: t => t["page"]!["letterhead"] = new JsonObject { ["src"] = letterhead }),
             new RenderOptions { OnBindingDiagnostics = (found, _) => diagnostics = found });
 
         Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(pdf, 0, 5));
-        Assert.Contains(diagnostics, d => d.JsonPath == "$.page.letterhead.src" && d.Message.Contains("%PDF-"));
+        Assert.Contains(diagnostics, d => d.JsonPath == "$.page.letterhead.src" && d.Code == "NRP036" && d.Message.Contains(reason));
     }
 
     [Fact]
@@ -241,6 +250,19 @@ public class PdfOutputTests
         // Registered fonts are renamed nrf-<hash>; the title is the only text in that face.
         Assert.Matches(@"\+nrf-[0-9a-f]+-Book\s", Run("pdffonts", pdf));
         Assert.Matches(@"Faktura\s+2026001", PageText(pdf, 1));
+    }
+
+    [Fact]
+    public void Chart_value_labels_fit_left_of_the_plot()
+    {
+        var chart = new ResolvedChart { Categories = ["A", "B", "C"], Series = [new ResolvedChartSeries("Cena", "#1F77B4", [3000m, 1500m, 4500m])] };
+        var svg = XDocument.Parse(RenderSinkBase.RenderChartSvg(chart, new ResolvedStyle { FontSize = 10 }, 340, 170)).Root!;
+
+        // A right-aligned label ends at its x; four digits at 10 pt are at least 22 pt wide in any sans face.
+        var label = svg.Descendants().First(e => e.Name.LocalName == "text" && e.Value == "4000");
+        Assert.Equal("end", label.Attribute("text-anchor")!.Value);
+        var x = double.Parse(label.Attribute("transform")!.Value.Split('(', ',')[1], CultureInfo.InvariantCulture);
+        Assert.True(x >= 22, $"The label ends at {x} pt.");
     }
 
     private sealed class ErrorObserver : IReportPipelineObserver
