@@ -94,11 +94,13 @@ public class PdfOutputTests
         Assert.Matches(@"Položka 1\s+1\s+100", pages[0]);
         Assert.Matches(@"Položka 70\s+70\s+7000", pages[2]);
         Assert.Matches(@"Celkem\s+9000 CZK", pages[2]);
-        // The left margin is 30 mm (85.04 pt), the top 20 mm (56.69 pt), and the footer ends above the 25 mm bottom margin.
-        var header = Run("pdftotext", "-bbox", "-f", "1", "-l", "1", pdf, "-").Split('\n').First(l => l.Contains(">Hlavička<"));
-        Assert.Contains("xMin=\"85.03", header);
-        var footer = Run("pdftotext", "-bbox", "-f", "1", "-l", "1", pdf, "-").Split('\n').First(l => l.Contains(">Patička<"));
-        Assert.InRange(double.Parse(footer.Split("yMax=\"")[1].Split('"')[0], CultureInfo.InvariantCulture), 500, 595 - 70.87);
+        // Margins 30 mm left (85.04 pt), 10 mm right (391.65 pt), 20 mm top (56.69 pt), 25 mm bottom (524.13 pt).
+        var words = Run("pdftotext", "-bbox", "-f", "1", "-l", "1", pdf, "-").Split('\n');
+        double Edge(string word, string edge) => double.Parse(words.First(l => l.Contains($">{word}<")).Split(edge + "=\"")[1].Split('"')[0], CultureInfo.InvariantCulture);
+        Assert.InRange(Edge("Hlavička", "xMin"), 85.03, 85.05);
+        Assert.InRange(Edge("Hlavička", "yMin"), 56.69, 60);
+        Assert.InRange(Edge("Cena", "xMax"), 390, 391.65);
+        Assert.InRange(Edge("Patička", "yMax"), 515, 524.13);
     }
 
     [Fact]
