@@ -109,6 +109,7 @@ public class PdfOutputTests
         var observer = new ErrorObserver();
         await Assert.ThrowsAsync<RenderPageLimitExceededException>(() => Render(Invoice(70), new RenderOptions { MaxPages = 2 }, observer));
         Assert.Equal(["NRP-PIPE-RENDER-PAGE-LIMIT"], observer.Codes);
+        Assert.NotEmpty(await Render(Invoice(70), new RenderOptions { MaxPages = 3 })); // as many pages as allowed
     }
 
     [Fact]
@@ -195,14 +196,24 @@ public class PdfOutputTests
         Assert.Matches(@"Faktura\s+2026001", Run("pdftotext", "-upw", "user", pdf, "-"));
     }
 
-    [Fact]
-    public async Task PdfA3b_marks_part_3_conformance_b()
+    [Theory]
+    [InlineData(PdfConformance.PdfA3B, "3")]
+    [InlineData(PdfConformance.PdfA2B, "2")] // PDF/A-2b allows no attachments, so the data stays out with a warning
+    public async Task PdfA_marks_its_part_and_conformance_b_and_embeds_data_only_in_part_3(PdfConformance conformance, string part)
     {
-        var pdf = await RenderFile(Invoice(), new RenderOptions { PdfConformance = PdfConformance.PdfA3B });
+        IReadOnlyList<BindingDiagnostic> diagnostics = [];
+        var pdf = await RenderFile(Invoice(), new RenderOptions
+        {
+            PdfConformance = conformance,
+            EmbedData = true,
+            OnBindingDiagnostics = (found, _) => diagnostics = found,
+        });
 
         var xmp = Run("pdfinfo", "-meta", pdf);
-        Assert.Contains("<pdfaid:part>3</pdfaid:part>", xmp);
+        Assert.Contains($"<pdfaid:part>{part}</pdfaid:part>", xmp);
         Assert.Contains("<pdfaid:conformance>B</pdfaid:conformance>", xmp);
+        Assert.Equal(part == "3", Run("pdfdetach", "-list", pdf).Contains("1: data.json"));
+        Assert.Equal(part == "2", diagnostics.Any(d => d.Code == "NRP037"));
     }
 
     [Fact]
