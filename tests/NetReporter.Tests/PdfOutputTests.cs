@@ -14,10 +14,12 @@ using Xunit;
 namespace NetReporter.Tests;
 
 /// <summary>PDF, SVG and image output and the PDF post-processing, read back with poppler's and qpdf's programs.</summary>
-public class PdfOutputTests
+public sealed class PdfOutputTests : IDisposable
 {
     private static readonly string ExampleDir = Path.Combine(Path.GetDirectoryName(Source())!, "..", "..", "examples", "Render");
-    private static readonly string Dir = Directory.CreateTempSubdirectory("nr-pdf-").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("nr-pdf-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     /// <summary>
     /// The example invoice on A5 with margins 20/10/25/30 mm, a page header and a footer with page numbers,
@@ -49,15 +51,15 @@ public class PdfOutputTests
     }
 
     /// <summary>Renders <paramref name="input"/> to a PDF file in the test folder and returns its path.</summary>
-    private static async Task<string> RenderFile((string Template, string Data) input, RenderOptions? options = null)
+    private async Task<string> RenderFile((string Template, string Data) input, RenderOptions? options = null)
     {
-        var path = Path.Combine(Dir, Guid.NewGuid() + ".pdf");
+        var path = Path.Combine(_dir, Guid.NewGuid() + ".pdf");
         await File.WriteAllBytesAsync(path, await Render(input, options));
         return path;
     }
 
     /// <summary>A one-page PDF whose only text is <paramref name="word"/>.</summary>
-    private static Task<string> WordPdf(string word) => RenderFile(("""
+    private Task<string> WordPdf(string word) => RenderFile(("""
         { "version": "1.0", "page": { "size": "A5", "orientation": "Portrait", "marginsMm": { "top": 5, "right": 5, "bottom": 5, "left": 5 } },
           "styles": { "base": { "fontSize": 10 } }, "content": { "root": { "type": "Text", "text": "{{$.Word}}" } } }
         """, $$"""{ "Word": "{{word}}" }"""));
@@ -128,7 +130,7 @@ public class PdfOutputTests
     [InlineData(true, "trailer")] // starts like a PDF, so qpdf fails and the operation runs again without it
     public async Task Letterhead_that_is_not_a_pdf_gives_a_diagnostic_and_the_plain_report(bool pdfHeader, string reason)
     {
-        var letterhead = Path.Combine(Dir, Guid.NewGuid() + ".pdf");
+        var letterhead = Path.Combine(_dir, Guid.NewGuid() + ".pdf");
         await File.WriteAllTextAsync(letterhead, pdfHeader ? "%PDF-1.4\ngarbage\n" : "plain text");
         IReadOnlyList<BindingDiagnostic> diagnostics = [];
         var pdf = await Render(Invoice(edit: t => t["page"]!["letterhead"] = new JsonObject { ["src"] = letterhead }),
