@@ -164,7 +164,8 @@ internal sealed class RenderResourceContext
                 return ResolveOutcome.Failed;
             }
         }
-        else if (!TryReadImageFile(source, out data) && !TryReadSvgBytes(source, out data))
+        else if (!IsLocal(source) || !TryReadLocalFile(source, ResourceKind.Image, out data, out _)
+                 || !(ResourceContent.IsSvg(null, data) || (ImageFileCheck.IsRaster(data) && TryAcceptImage(data, out _))))
         {
             return ResolveOutcome.Failed;
         }
