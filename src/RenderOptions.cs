@@ -14,7 +14,7 @@ public sealed class RenderOptions
     public RenderFormat Format { get; init; } = RenderFormat.Pdf;
 
     /// <summary>Režim validace šablony při parsování.</summary>
-    public ParserValidationMode ValidationMode { get; init; } = ParserValidationMode.Auto;
+    public ParserValidationMode ValidationMode { get; init; } = ParserValidationMode.Strict;
 
     /// <summary>Text vodoznaku přidaný za vodoznaky šablony; prázdný text se ignoruje.</summary>
     public string? Watermark { get; init; }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Security;
 using System.Text;
+using System.Text.RegularExpressions;
 using NetReporter.Rendering.Charts;
 using NetReporter.Runtime;
 using NetReporter.Styles;
@@ -127,26 +128,32 @@ public abstract class RenderSinkBase
         });
 
     /// <summary>
-    /// A 1D barcode sized in points from the given millimetres or the defaults; the value is printed
-    /// under the bars unless <paramref name="showValue"/> is false. Null when the value is blank or
-    /// the format cannot encode it.
+    /// A 1D barcode in the proportions of the box given in millimetres or the defaults; the value is
+    /// printed under the bars unless <paramref name="showValue"/> is false. ZXing draws whole-unit
+    /// bars, so the code keeps its own width and the drawing scales it to the box. Null when the value
+    /// is blank or the format cannot encode it.
     /// </summary>
     internal static string? RenderBarcodeSvg(
         string value, string? format, bool? showValue, decimal? widthMm, decimal? heightMm,
-        float defaultWidthPt, float defaultHeightPt, Func<decimal, float> mmToPt) =>
-        WriteSvg(value, MapBarcodeFormat(format, is2D: false), new EncodingOptions
-        {
-            Width = (int)Math.Round(widthMm is { } w ? mmToPt(w) : defaultWidthPt),
-            Height = (int)Math.Round(heightMm is { } h ? mmToPt(h) : defaultHeightPt),
-            PureBarcode = showValue == false,
-        });
-
-    /// <summary>A square 2D code (QR code by default); null when the value is blank or cannot be encoded.</summary>
-    internal static string? RenderCode2DSvg(
-        string value, string? format, decimal? sizeMm, float defaultSizePt, Func<decimal, float> mmToPt)
+        float defaultWidthPt, float defaultHeightPt, Func<decimal, float> mmToPt)
     {
-        var size = (int)Math.Round(sizeMm is { } s ? mmToPt(s) : defaultSizePt);
-        var options = new EncodingOptions { Width = size, Height = size };
+        var barcodeFormat = MapBarcodeFormat(format, is2D: false);
+        var options = new EncodingOptions { Height = 1, PureBarcode = showValue == false };
+        // A first drawing with one-unit bars gives the code's width and the height the value text adds.
+        if (WriteSvg(value, barcodeFormat, options) is not { } probe) return null;
+        var viewBox = Regex.Match(probe, "viewBox=\"0 0 (\\d+) (\\d+)\"");
+        var ratio = (heightMm is { } h ? mmToPt(h) : defaultHeightPt) / (widthMm is { } w ? mmToPt(w) : defaultWidthPt);
+        options.Height = Math.Max(1, (int)Math.Round(int.Parse(viewBox.Groups[1].Value) * ratio) - int.Parse(viewBox.Groups[2].Value) + 1);
+        return WriteSvg(value, barcodeFormat, options);
+    }
+
+    /// <summary>
+    /// A square 2D code (QR code by default) at ZXing's own size, which the drawing scales to the box;
+    /// null when the value is blank or cannot be encoded.
+    /// </summary>
+    internal static string? RenderCode2DSvg(string value, string? format)
+    {
+        var options = new EncodingOptions();
         // Data Matrix would otherwise pick a rectangular symbol for some values.
         options.Hints[EncodeHintType.DATA_MATRIX_SHAPE] = ZXing.Datamatrix.Encoder.SymbolShapeHint.FORCE_SQUARE;
         return WriteSvg(value, MapBarcodeFormat(format, is2D: true), options);

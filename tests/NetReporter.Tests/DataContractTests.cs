@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using NetReporter.Bindings;
+using NetReporter.Common;
 using NetReporter.Template.DataContract;
 using Xunit;
 
@@ -152,6 +153,16 @@ public class DataContractTests
         Assert.Equal(1, (int)line["Span"]!);
         Assert.Equal("Group A", (string?)line["Category"]);
         Assert.Equal(JsonValueKind.Number, line["Hours"]!.GetValueKind());
+    }
+
+    [Fact]
+    public void UnknownProperty_IsAWarningAndTheContractStaysComplete()
+    {
+        TemplateDataContract contract = new TemplateDataContractAnalyzer().Analyze(Invoice.Replace("\"type\": \"Text\", \"text\": \"Faktura", "\"type\": \"Text\", \"styleRf\": \"muted\", \"text\": \"Faktura"));
+
+        Assert.True(contract.IsComplete);
+        Assert.Contains(contract.EnumerateFields(), f => f.Path == "$.Number");
+        Assert.Contains(contract.TemplateDiagnostics, d => d.Code == "NRP012" && d.Severity == DiagnosticSeverity.Warning);
     }
 
     [Fact]

@@ -101,6 +101,19 @@ public class RenderTests
         Assert.Empty(observer.Events);
     }
 
+    [Fact]
+    public async Task Default_options_refuse_a_bad_colour_at_parse()
+    {
+        const string template = """
+            { "version": "1.0", "page": { "size": "A4", "orientation": "Portrait", "marginsMm": { "top": 15, "right": 15, "bottom": 15, "left": 15 } },
+              "styles": { "base": {} }, "content": { "root": { "type": "Text", "text": "x", "style": { "color": "bluish" } } } }
+            """;
+        var observer = new RecordingObserver();
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => RenderText(template, "{}", new RenderOptions(), observer));
+        Assert.Contains("'bluish'", error.Message);
+        Assert.Equal(["started", "parse", "error:NRP-PIPE-PARSE-VALIDATION"], observer.Events);
+    }
+
     [Theory]
     [InlineData(PdfConformance.PdfA3B, true, false)]
     [InlineData(PdfConformance.PdfA2B, false, true)]

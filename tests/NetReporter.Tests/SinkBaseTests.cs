@@ -70,9 +70,29 @@ public class SinkBaseTests
     }
 
     [Fact]
+    public void Codes_FillTheirBoxLessTheQuietZones()
+    {
+        var barcode = XDocument.Parse(RenderSinkBase.RenderBarcodeSvg("ABC-12345", "Code128", null, 60m, 15m, 160f, 60f, MmToPt)!).Root!;
+        var qr = XDocument.Parse(RenderSinkBase.RenderCode2DSvg("https://example.org/invoice/2026001", null)!).Root!;
+
+        var box = barcode.Attribute("viewBox")!.Value.Split(' ').Select(double.Parse).ToArray();
+        Assert.Equal(4, box[2] / box[3], 0.1);
+        Assert.True(Extent(barcode, "x", "width") > 0.8 * box[2]);
+        Assert.Equal(qr.Attribute("viewBox")!.Value.Split(' ')[2], (Extent(qr, "x", "width") + 8).ToString());
+        Assert.Equal("ABC-12345", Decode(barcode.ToString()).Text);
+    }
+
+    /// <summary>The span, in SVG units, from the first to the last edge the rectangles reach.</summary>
+    private static int Extent(XElement svg, string position, string size)
+    {
+        var rects = svg.Elements(Svg + "rect").Select(r => (Start: int.Parse(r.Attribute(position)!.Value), End: int.Parse(r.Attribute(position)!.Value) + int.Parse(r.Attribute(size)!.Value))).ToList();
+        return rects.Max(r => r.End) - rects.Min(r => r.Start);
+    }
+
+    [Fact]
     public void RenderCode2DSvg_DataMatrixIsSquareAndDecodes()
     {
-        var svg = RenderSinkBase.RenderCode2DSvg("Hello DataMatrix", "DataMatrix", 20m, 120f, MmToPt);
+        var svg = RenderSinkBase.RenderCode2DSvg("Hello DataMatrix", "DataMatrix");
 
         var viewBox = XDocument.Parse(svg!).Root!.Attribute("viewBox")!.Value.Split(' ');
         Assert.Equal(viewBox[2], viewBox[3]);

@@ -797,7 +797,7 @@ internal sealed class HtmlRenderSink : RenderSinkBase, IRenderSink
     // Dvourozměrný kód → <img> data URI.
     public void Code2D(ResolvedStyle style, string value, string format, decimal? sizeMm, string? elementId = null)
     {
-        var dataUri = RenderCode2DDataUri(value ?? string.Empty, format, sizeMm);
+        var dataUri = RenderCode2DDataUri(value ?? string.Empty, format);
 
         // An empty data URI emits nothing, not even a placeholder.
         if (string.IsNullOrWhiteSpace(dataUri))
@@ -2094,9 +2094,9 @@ internal sealed class HtmlRenderSink : RenderSinkBase, IRenderSink
         return SvgToBase64DataUri(svg);
     }
 
-    private static string? RenderCode2DDataUri(string value, string format, decimal? sizeMm)
+    private static string? RenderCode2DDataUri(string value, string format)
     {
-        var svg = RenderCode2DSvg(value, format, sizeMm, 120f, MmToPoints);
+        var svg = RenderCode2DSvg(value, format);
         return SvgToBase64DataUri(svg);
     }
 

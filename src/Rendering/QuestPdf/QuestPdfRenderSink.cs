@@ -541,7 +541,7 @@ public sealed class QuestPdfRenderSink : RenderSinkBase, IRenderSink
                 container = container.Width(w).Height(w);
             }
 
-            var svg = RenderCode2DSvg(value ?? string.Empty, format, sizeMm, 120f, MmToPoints);
+            var svg = RenderCode2DSvg(value ?? string.Empty, format);
             if (!string.IsNullOrWhiteSpace(svg))
             {
                 container.Svg(svg!);

@@ -13,7 +13,7 @@ public sealed class TemplateDataContractAnalyzer
     /// <see cref="TemplateDataContract.TemplateDiagnostics"/>.</summary>
     public TemplateDataContract Analyze(string json, CancellationToken cancellationToken = default)
     {
-        ParseResult<TemplateDocument> parsed = new TemplateSchemaParser().Parse(json, cancellationToken);
+        ParseResult<TemplateDocument> parsed = new TemplateSchemaParser(validationMode: ParserValidationMode.Auto).Parse(json, cancellationToken);
         // Without a document there is nothing to walk, so the contract is an empty root object.
         return parsed.Value is null
             ? new TemplateDataContract(new DataField("$", "$", DataFieldKind.Object, DataFieldKindSource.Default), [], parsed.Diagnostics)
