@@ -68,16 +68,45 @@ internal static class IsdocTemplateBuilder
         // culture "1.234,50" reads as 1234.50.
         var hard = NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign
                    | NumberStyles.AllowTrailingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent;
-        if (decimal.TryParse(normalized, hard, culture, out value))
+        if (GroupsMatchCulture(normalized, culture.NumberFormat) && decimal.TryParse(normalized, hard, culture, out value))
         {
             return true;
         }
 
-        // The invariant fallback only runs when the culture parse fails, e.g. "12.50" under a
+        // The invariant fallback only runs when the culture parse fails or the culture's group
+        // separators are not followed by a group of the culture's size, e.g. "12.50" under a
         // comma-decimal culture gives 12.50. It has no group separators or trailing sign, so a
         // string that is ambiguous there stays unparsed.
         return decimal.TryParse(normalized, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent,
             CultureInfo.InvariantCulture, out value);
+    }
+
+    /// <summary>Každý oddělovač tisíců v celé části musí následovat skupina číslic délky podle kultury.</summary>
+    private static bool GroupsMatchCulture(string text, NumberFormatInfo format)
+    {
+        var group = format.NumberGroupSeparator;
+        if (group.Length == 0)
+        {
+            return true;
+        }
+
+        var end = text.IndexOf(format.NumberDecimalSeparator, StringComparison.Ordinal);
+        var parts = (end < 0 ? text : text[..end]).Split(group);
+        for (var i = 1; i < parts.Length; i++)
+        {
+            var digits = 0;
+            while (digits < parts[i].Length && char.IsAsciiDigit(parts[i][digits]))
+            {
+                digits++;
+            }
+
+            if (digits == 0 || Array.IndexOf(format.NumberGroupSizes, digits) < 0)
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 
     /// <summary>Datum/čas v textu → datum (u data se čas zahodí, tak jako se na dokladu používá pouze datum).</summary>
