@@ -101,7 +101,7 @@ internal static class PaymentQrStaticValidator
                 if (string.IsNullOrWhiteSpace(notificationType))
                     Problem(new PaymentQrProblem("notificationType", "Adresa notifikace (notificationAddress) vyžaduje kanál notificationType (Phone nebo Email).", true));
             }
-            else
+            else if (notificationType?.Contains("{{", StringComparison.Ordinal) != true)
             {
                 Problem(PaymentQrChecks.CheckNotification(notificationType, notificationAddress, out _, out _));
             }
