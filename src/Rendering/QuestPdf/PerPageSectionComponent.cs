@@ -18,7 +18,7 @@ internal sealed class PerPageSectionComponent(Func<int, int, Action<IContainer>?
 
         return new DynamicComponentComposeResult
         {
-            Content = context.CreateElement(content),
+            Content = context.CreateElement(content ?? (_ => { })),
             HasMoreContent = false,
         };
     }
