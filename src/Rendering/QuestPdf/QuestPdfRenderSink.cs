@@ -177,10 +177,13 @@ public sealed class QuestPdfRenderSink : RenderSinkBase, IRenderSink
             // instead of stretching to fill it.
             container = container.AlignLeft().AlignTop();
 
-            foreach (var item in scope.Actions)
+            container.Column(col =>
             {
-                container.Element(item);
-            }
+                foreach (var item in scope.Actions)
+                {
+                    col.Item().Element(item);
+                }
+            });
         });
     }
 
