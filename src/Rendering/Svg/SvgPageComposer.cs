@@ -44,6 +44,7 @@ internal static class SvgPageComposer
     /// </summary>
     private static readonly Regex WidthAttrRegex = new(@"\bwidth=""(?<v>[0-9.]+)", RegexOptions.Compiled);
     private static readonly Regex HeightAttrRegex = new(@"\bheight=""(?<v>[0-9.]+)", RegexOptions.Compiled);
+    private static readonly Regex ViewBoxAttrRegex = new(@"\bviewBox=""(?<v>[^""]+)""", RegexOptions.Compiled);
     private static readonly Regex IdAttrRegex = new(@"\bid=""(?<v>[^""]+)""", RegexOptions.Compiled);
     private static readonly Regex UrlRefRegex = new(@"url\(\s*#(?<v>[^)\s]+)\s*\)", RegexOptions.Compiled);
     private static readonly Regex HrefRefRegex = new(@"\b(?<attr>(?:xlink:)?href)=""#(?<v>[^""]+)""", RegexOptions.Compiled);
@@ -80,12 +81,14 @@ internal static class SvgPageComposer
 
             var w = Format(width);
             var h = Format(height);
+            var viewBoxMatch = ViewBoxAttrRegex.Match(root);
+            var viewBox = viewBoxMatch.Success ? viewBoxMatch.Groups["v"].Value : $"0 0 {w} {h}";
 
-            // A nested <svg> places the page at its vertical offset; the viewBox keeps the
-            // page's own coordinate system at a 1:1 scale.
-            body.Append($"<svg x=\"0\" y=\"{Format(y)}\" width=\"{w}\" height=\"{h}\" viewBox=\"0 0 {w} {h}\" data-page=\"{pageNumber.ToString(invariant)}\">\n");
             // A white page plate with a light border, drawn behind the page content.
-            body.Append($"<rect width=\"{w}\" height=\"{h}\" fill=\"#FFFFFF\" stroke=\"#D0D0D0\" stroke-width=\"1\"/>\n");
+            body.Append($"<rect x=\"0\" y=\"{Format(y)}\" width=\"{w}\" height=\"{h}\" fill=\"#FFFFFF\" stroke=\"#D0D0D0\" stroke-width=\"1\"/>\n");
+            // A nested <svg> places the page at its vertical offset; the page's own viewBox, or a
+            // 1:1 one when it declares none, keeps the page's own coordinate system.
+            body.Append($"<svg x=\"0\" y=\"{Format(y)}\" width=\"{w}\" height=\"{h}\" viewBox=\"{viewBox}\" data-page=\"{pageNumber.ToString(invariant)}\">\n");
             // For example, page 2's id="clip0" becomes id="p2-clip0", and url(#clip0) becomes
             // url(#p2-clip0).
             body.Append(PrefixIds(content, "p" + pageNumber.ToString(invariant) + "-"));
