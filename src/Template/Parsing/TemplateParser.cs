@@ -20,7 +20,7 @@ public sealed class TemplateParser
         _logger = logger ?? NullLogger<TemplateParser>.Instance;
     }
     private readonly ILogger<TemplateParser> _logger;
-    private readonly List<Diagnostic> _diags = new();
+    private List<Diagnostic> _diags = new();
 
     /// <summary>
     /// Zpracuje JSON šablony a vrátí <see cref="ParseResult{T}"/> s AST nebo diagnostikou.
@@ -33,6 +33,7 @@ public sealed class TemplateParser
         // document is disposed when Parse returns, so every value must be copied out of
         // JsonElement before then.
         _logger.LogTrace("Parse template: start");
+        _diags = new List<Diagnostic>();
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
 
@@ -86,6 +87,7 @@ public sealed class TemplateParser
             PageOverlay = pageOverlay
         };
 
+        ValidateStyles(model);
         _logger.LogTrace("Validace template dokončena");
 
         _logger.LogDebug("Template parsed: version={Version}, metaName={MetaName}, diagnostics={DiagCount}",
@@ -597,7 +599,13 @@ public sealed class TemplateParser
 
         IReadOnlyList<string>? styles = null;
         if (el.TryGetProperty("styles", out var sEl) && sEl.ValueKind == JsonValueKind.Array)
-            styles = sEl.EnumerateArray().Select(s => s.GetString() ?? "").Where(s => s.Length > 0).ToList();
+            styles = sEl.EnumerateArray().Select((s, i) =>
+            {
+                if (s.ValueKind == JsonValueKind.String)
+                    return s.GetString() ?? "";
+                _diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Položka musí být string.", $"{path}.styles[{i}]"));
+                return "";
+            }).Where(s => s.Length > 0).ToList();
 
         return new TextNode
         {
@@ -678,7 +686,13 @@ public sealed class TemplateParser
 
         IReadOnlyList<string>? styles = null;
         if (el.TryGetProperty("styles", out var sEl) && sEl.ValueKind == JsonValueKind.Array)
-            styles = sEl.EnumerateArray().Select(s => s.GetString() ?? "").Where(s => s.Length > 0).ToList();
+            styles = sEl.EnumerateArray().Select((s, i) =>
+            {
+                if (s.ValueKind == JsonValueKind.String)
+                    return s.GetString() ?? "";
+                _diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Položka musí být string.", $"{path}.styles[{i}]"));
+                return "";
+            }).Where(s => s.Length > 0).ToList();
 
         return new HttpLinkNode
         {
