@@ -281,7 +281,7 @@ public sealed class BindingEvaluator : IBindingEvaluator
                     return FormatValue(dt, format, culture);
                 // NumberStyles.Any also accepts currency symbols, exponents and thousands
                 // separators.
-                if (decimal.TryParse(s, NumberStyles.Any, culture, out var n)
+                if ((NumberText.GroupsMatchCulture(s, culture.NumberFormat) && decimal.TryParse(s, NumberStyles.Any, culture, out var n))
                     || decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out n))
                     return FormatValue(n, format, culture);
                 return s;

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using NetReporter.Bindings;
+using NetReporter.Bindings.Functions;
 using NetReporter.Template.Ast;
 
 namespace NetReporter.Isdoc;
@@ -68,7 +69,7 @@ internal static class IsdocTemplateBuilder
         // culture "1.234,50" reads as 1234.50.
         var hard = NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign
                    | NumberStyles.AllowTrailingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent;
-        if (GroupsMatchCulture(normalized, culture.NumberFormat) && decimal.TryParse(normalized, hard, culture, out value))
+        if (NumberText.GroupsMatchCulture(normalized, culture.NumberFormat) && decimal.TryParse(normalized, hard, culture, out value))
         {
             return true;
         }
@@ -79,34 +80,6 @@ internal static class IsdocTemplateBuilder
         // string that is ambiguous there stays unparsed.
         return decimal.TryParse(normalized, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent,
             CultureInfo.InvariantCulture, out value);
-    }
-
-    /// <summary>Každý oddělovač tisíců v celé části musí následovat skupina číslic délky podle kultury.</summary>
-    private static bool GroupsMatchCulture(string text, NumberFormatInfo format)
-    {
-        var group = format.NumberGroupSeparator;
-        if (group.Length == 0)
-        {
-            return true;
-        }
-
-        var end = text.IndexOf(format.NumberDecimalSeparator, StringComparison.Ordinal);
-        var parts = (end < 0 ? text : text[..end]).Split(group);
-        for (var i = 1; i < parts.Length; i++)
-        {
-            var digits = 0;
-            while (digits < parts[i].Length && char.IsAsciiDigit(parts[i][digits]))
-            {
-                digits++;
-            }
-
-            if (digits == 0 || Array.IndexOf(format.NumberGroupSizes, digits) < 0)
-            {
-                return false;
-            }
-        }
-
-        return true;
     }
 
     /// <summary>Datum/čas v textu → datum (u data se čas zahodí, tak jako se na dokladu používá pouze datum).</summary>

@@ -1,4 +1,5 @@
 using NetReporter.Bindings;
+using NetReporter.Bindings.Functions;
 using NetReporter.Icons;
 using NetReporter.Runtime.Abstractions;
 using NetReporter.Styles;
@@ -1458,7 +1459,7 @@ public sealed class TemplateRuntimeEngine
         // The template culture is tried first, and the invariant culture only if that fails. Under
         // cs-CZ, "12,5" gives 12.5 on the first attempt, while "12.5" fails there and gives 12.5
         // on the second.
-        if (decimal.TryParse(text, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowTrailingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent, ctx.Culture, out var parsed)
+        if ((NumberText.GroupsMatchCulture(text, ctx.Culture.NumberFormat) && decimal.TryParse(text, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowTrailingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent, ctx.Culture, out var parsed))
             || decimal.TryParse(text, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowTrailingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent, System.Globalization.CultureInfo.InvariantCulture, out parsed))
         {
             return parsed;

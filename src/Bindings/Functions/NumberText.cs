@@ -30,8 +30,38 @@ internal static class NumberText
         // becomes 12.
         var trimmed = string.Concat(System.Linq.Enumerable.Where(text, c => !char.IsWhiteSpace(c)));
         // The culture is tried first, so when both readings accept the text the culture's reading
-        // wins.
-        return decimal.TryParse(trimmed, Styles, culture, out value) || decimal.TryParse(trimmed, Styles, CultureInfo.InvariantCulture, out value);
+        // wins; a group separator not followed by a group of the culture's size makes it fail.
+        return (GroupsMatchCulture(trimmed, culture.NumberFormat) && decimal.TryParse(trimmed, Styles, culture, out value))
+            || decimal.TryParse(trimmed, Styles, CultureInfo.InvariantCulture, out value);
+    }
+
+    /// <summary>Every group separator in the integer part must be followed by a group of digits of a size the culture
+    /// uses, so under a dot-grouping culture "12.50" is not read as 1250.</summary>
+    internal static bool GroupsMatchCulture(string text, NumberFormatInfo format)
+    {
+        var group = format.NumberGroupSeparator;
+        if (group.Length == 0)
+        {
+            return true;
+        }
+
+        var end = text.IndexOf(format.NumberDecimalSeparator, StringComparison.Ordinal);
+        var parts = (end < 0 ? text : text[..end]).Split(group);
+        for (var i = 1; i < parts.Length; i++)
+        {
+            var digits = 0;
+            while (digits < parts[i].Length && char.IsAsciiDigit(parts[i][digits]))
+            {
+                digits++;
+            }
+
+            if (digits == 0 || Array.IndexOf(format.NumberGroupSizes, digits) < 0)
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 
     /// <summary>Converts a runtime value (a .NET number, text, or the number and string tokens of the render-time JSON) to a

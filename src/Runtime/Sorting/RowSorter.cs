@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using NetReporter.Bindings;
+using NetReporter.Bindings.Functions;
 
 namespace NetReporter.Runtime.Sorting;
 
@@ -77,7 +78,7 @@ internal readonly struct SortValue
         var s = value.Trim();
         // Number wins over date, so digit-only text sorts as a number even if it could read as a
         // date.
-        if (decimal.TryParse(s, FormatNumbers, culture, out var number)
+        if ((NumberText.GroupsMatchCulture(s, culture.NumberFormat) && decimal.TryParse(s, FormatNumbers, culture, out var number))
             || decimal.TryParse(s, FormatNumbers, CultureInfo.InvariantCulture, out number))
         {
             return new SortValue(SortValueKind.Number, number: number);
