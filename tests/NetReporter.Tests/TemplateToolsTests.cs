@@ -55,6 +55,11 @@ public class TemplateToolsTests
         Assert.False(broken.IsValid);
         Assert.Equal(1, broken.ErrorCount);
         Assert.Contains(broken.Diagnostics, d => d.Severity == DiagnosticSeverity.Error && d.JsonPath == "$.page.orientation");
+
+        // A bound notification channel is checked only at render time.
+        var boundChannel = await Tools.ValidateTemplateAsync(S(Template.Replace("{ \"type\": \"Text\", \"text\": \"Faktura",
+            "{ \"type\": \"PaymentQr\", \"iban\": \"CZ6508000000192000145399\", \"amount\": \"100\", \"notificationType\": \"{{$.Channel}}\", \"notificationAddress\": \"a@b.cz\" }, { \"type\": \"Text\", \"text\": \"Faktura")));
+        Assert.Equal(0, boundChannel.ErrorCount);
     }
 
     [Fact]
@@ -109,6 +114,10 @@ public class TemplateToolsTests
         var totals = XDocument.Load(new MemoryStream(isdoc.Content!)).Root!.Element(ns + "LegalMonetaryTotal")!;
         Assert.Equal("2450.00", totals.Element(ns + "TaxExclusiveAmount")!.Value);
         Assert.Equal("2924.00", totals.Element(ns + "PayableAmount")!.Value);
+
+        // Under a dot-grouping culture a dot-decimal amount keeps its decimals.
+        var german = await Tools.ComposeIsdocAsync(S(Template.Replace("cs-CZ", "de-DE")), S(Data.Replace("\"Price\": 450", "\"Price\": \"450.50\"")));
+        Assert.Equal("2450.50", XDocument.Load(new MemoryStream(german.Content!)).Root!.Element(ns + "LegalMonetaryTotal")!.Element(ns + "TaxExclusiveAmount")!.Value);
 
         var lacking = await Tools.ComposeIsdocAsync(S(Template), S(Data.Replace("\"Name\": \"Dodavatel s.r.o.\", ", "")));
         Assert.False(lacking.IsValid);
