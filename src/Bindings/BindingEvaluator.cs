@@ -6,8 +6,7 @@ using NetReporter.Bindings.Functions;
 namespace NetReporter.Bindings;
 
 /// <summary>
-/// Výchozí vyhodnocovač (kontrakt §5 — bindings namespace; dopsán Agentem 2,
-/// viz 13-AGENTI-WBS.md §3). Vyhodnotí cesty, system proměnné a C# výrazy
+/// Výchozí vyhodnocovač. Vyhodnotí cesty, system proměnné a C# výrazy
 /// <see cref="CSharpExpr"/> až na formátovaný <see cref="string"/>.
 /// </summary>
 public sealed class BindingEvaluator : IBindingEvaluator

@@ -4,7 +4,6 @@ namespace NetReporter.Bindings;
 
 /// <summary>
 /// Orchestrates text binding evaluation: caches parsed templates and delegates rendering to the evaluator.
-/// String/binding primitives only (Iron Rule 4 - no new element).
 /// </summary>
 public sealed class BindingRuntime
 {
@@ -49,9 +48,7 @@ public sealed class BindingRuntime
 
     /// <summary>
     /// Equivalent of <see cref="EvalString(string, DataContext, List{BindingDiagnostic}, string?)"/> that substitutes the
-    /// field element's effective display format for bindings without an explicit :format suffix (see
-    /// design/element_contracts.md: field format inheritance - shared by the PDF and the interactive designer preview,
-    /// so both render with the same rules).
+    /// field element's effective display format for bindings without an explicit :format suffix.
     /// </summary>
     public string EvalStringWithFormat(string input, string? defaultFormat, DataContext ctx, List<BindingDiagnostic>? diags = null, string? jsonPath = null)
     {

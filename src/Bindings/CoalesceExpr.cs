@@ -2,8 +2,7 @@ namespace NetReporter.Bindings;
 
 /// <summary>
 /// Zástupce pro operátor coalesce <c>??</c>
-/// (BindingLanguageSpec §5.2, §7 — sémantika řídí Agent 2;
-/// 13-AGENTI-WBS.md §11, §13). První neprázdný operand (po resoluci systémových
+/// (BindingLanguageSpec §5.2, §7). První neprázdný operand (po resoluci systémových
 /// proměnných — ty jsou vždy neprázdné), nebo prázdný řetězec, pokud všechny
 /// operandy jsou prázdné.
 /// </summary>

@@ -2,7 +2,7 @@ namespace NetReporter.Bindings;
 
 /// <summary>
 /// Zástupce pro literál jako operand coalesce
-/// (BindingLanguageSpec §5.2; 13-AGENTI-WBS.md §11).
+/// (BindingLanguageSpec §5.2).
 /// <see cref="IsNumber"/> odliší číselný literál od textového.
 /// </summary>
 /// <param name="Text">Text literálu bez apostrofů.</param>
