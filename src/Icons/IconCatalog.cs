@@ -194,12 +194,12 @@ public sealed class IconCatalog : IIconCatalog
 
             // No forced variant means the default pick. A forced variant missing from this icon
             // gives null and falls through to the substitute pass.
-            var begot = forcedVariant == null ? PickDefaultVariant(icon) : icon.Variants.ContainsKey(forcedVariant) ? forcedVariant : null;
-            if (begot != null)
+            var matchedVariant = forcedVariant == null ? PickDefaultVariant(icon) : icon.Variants.ContainsKey(forcedVariant) ? forcedVariant : null;
+            if (matchedVariant != null)
             {
                 return new IconLookup(
                     note == null ? IconLookupStatus.Exact : IconLookupStatus.Approximated,
-                    new IconGlyph(icon.Name, begot, pack.Edition, pack.Version, icon.Variants[begot]),
+                    new IconGlyph(icon.Name, matchedVariant, pack.Edition, pack.Version, icon.Variants[matchedVariant]),
                     note);
             }
         }
@@ -323,27 +323,27 @@ public sealed class IconCatalog : IIconCatalog
 
         // Platí první zadaná rodina a první zadaný styl.
         string? familyFromNote = null;
-        string? edition = null;
+        string? style = null;
         foreach (var token in tokens[..^1])
         {
             var normalized = NormalizeVariant(StripPrefix(token));
             // "fad" normalizes to "duotone", which counts as a family, so "fad fa-x" becomes
             // duotone with the default style "solid".
-            var isCategory = normalized is "classic" or "sharp" or "duotone" or "sharp-duotone";
-            var isEdition = normalized is "solid" or "regular" or "light" or "thin" or "brands";
-            if (isCategory)
+            var isFamily = normalized is "classic" or "sharp" or "duotone" or "sharp-duotone";
+            var isStyle = normalized is "solid" or "regular" or "light" or "thin" or "brands";
+            if (isFamily)
             {
                 familyFromNote ??= normalized;
             }
-            else if (isEdition)
+            else if (isStyle)
             {
-                edition ??= normalized;
+                style ??= normalized;
             }
         }
 
-        var noteVariant = familyFromNote == null && edition == null
+        var noteVariant = familyFromNote == null && style == null
             ? null
-            : IconPackBuilder.VariantName(familyFromNote ?? "classic", edition ?? "solid");
+            : IconPackBuilder.VariantName(familyFromNote ?? "classic", style ?? "solid");
         return (StripPrefix(tokens[^1]), forced ?? noteVariant);
     }
 

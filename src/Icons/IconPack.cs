@@ -233,11 +233,10 @@ public sealed class IconPack
                 Height = v.Value.Height,
                 Paths = v.Value.Paths.Select(static p => p.D).ToList()
             };
-            ShapeDto result = dto;
             // The indexes refer to positions in Paths. For example, paths [secondary, primary]
             // give [0].
             int[]? secondary = v.Value.Paths.Select(static (p, i) => (p, i)).Where(static x => x.p.Secondary).Select(static x => x.i).ToArray();
-            result.Secondary = secondary is { Length: > 0 } ? secondary : null;
+            dto.Secondary = secondary is { Length: > 0 } ? secondary : null;
             return dto;
         }, StringComparer.Ordinal)
     };

@@ -38,7 +38,7 @@ public static partial class IconPackBuilder
         ArgumentNullException.ThrowIfNull(tarball);
 
         List<IconDefinition>? icons = null;
-        byte[]? metadata = null;
+        byte[]? packageJson = null;
         using (var gzip = new GZipStream(tarball, CompressionMode.Decompress, leaveOpen: true))
         using (var tarReader = new TarReader(gzip, leaveOpen: true))
         {
@@ -69,10 +69,10 @@ public static partial class IconPackBuilder
                     }
                     using var json = new MemoryStream();
                     entry.DataStream.CopyTo(json);
-                    metadata = json.ToArray();
+                    packageJson = json.ToArray();
                 }
                 // Reading stops once both entries are found, whatever their order in the archive.
-                if (icons != null && metadata != null)
+                if (icons != null && packageJson != null)
                 {
                     break;
                 }
@@ -83,7 +83,7 @@ public static partial class IconPackBuilder
         {
             throw new InvalidDataException("Balíček neobsahuje metadata/icon-families.json (podporovaný je FontAwesome 6 a 7).");
         }
-        if (metadata == null)
+        if (packageJson == null)
         {
             throw new InvalidDataException("Balíček neobsahuje package.json.");
         }
@@ -92,7 +92,7 @@ public static partial class IconPackBuilder
         string version;
         try
         {
-            using JsonDocument document = JsonDocument.Parse(metadata);
+            using JsonDocument document = JsonDocument.Parse(packageJson);
             // GetProperty throws KeyNotFoundException when the member is missing, and GetString
             // throws InvalidOperationException when it is not a string. Both are caught below.
             name = document.RootElement.GetProperty("name").GetString() ?? string.Empty;
@@ -103,9 +103,9 @@ public static partial class IconPackBuilder
             throw new InvalidDataException("package.json balíčku nemá jméno a verzi.", ex);
         }
         // Any package name without "fontawesome-pro" counts as the free edition.
-        string pack = name.Contains("fontawesome-pro", StringComparison.OrdinalIgnoreCase) ? IconPack.ProEdition : IconPack.FreeEdition;
+        string edition = name.Contains("fontawesome-pro", StringComparison.OrdinalIgnoreCase) ? IconPack.ProEdition : IconPack.FreeEdition;
 
-        return CreatePack(icons, pack, version);
+        return CreatePack(icons, edition, version);
     }
 
     /// <summary>Reads just the metadata stream, with the edition and version given by the caller.</summary>

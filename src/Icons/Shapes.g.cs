@@ -40,7 +40,7 @@ internal sealed class PackedShapeMap : System.Collections.Generic.IReadOnlyDicti
 
     public int Count => _items.Count;
     public System.Collections.Generic.IEnumerable<string> Keys => _items.Keys;
-    public System.Collections.Generic.IEnumerable<IconShape> Values => _items.Values.Select((System.Func<Packed, IconShape>)Unpack);
+    public System.Collections.Generic.IEnumerable<IconShape> Values => _items.Values.Select(Unpack);
 
     public IconShape this[string key]
     {
