@@ -196,9 +196,9 @@ public sealed class TemplateRuntimeEngine
     /// vazba se vyhodnotí za běhu s náhradní hodnotou 1.</summary>
     private int EvalColSpan(string colSpan, DataContext ctx, string jsonPath)
     {
-        if (TableCellSpans.TryGetStatic(colSpan, out var static_))
+        if (TableCellSpans.TryGetStatic(colSpan, out var staticSpan))
         {
-            return static_;
+            return staticSpan;
         }
 
         // Evaluated with the real evaluator even in analysis mode, because the row layout needs an
@@ -413,7 +413,7 @@ public sealed class TemplateRuntimeEngine
             // box only rotates, by -30 degrees unless set. The two EndBox calls below close them
             // in reverse order.
             _sink.BeginBox(_styles.ResolveForNode(new BoxNode { Type = "Box", Style = new StyleNode { Align = watermark.Align ?? "Center", AlignVertical = watermark.AlignVertical ?? "Center", PaddingMm = watermark.MarginMm } }));
-            _sink.BeginBox(_styles.ResolveForNode(new BoxNode { Type = "Box", Style = new StyleNode { RotateDeg = watermark.RotateDeg ?? -30 } }));
+            _sink.BeginBox(_styles.ResolveForNode(new BoxNode { Type = "Box", Style = new StyleNode { RotateDeg = watermark.RotateDeg ?? WatermarkNode.DefaultRotateDeg } }));
 
             if (watermark.Text is not null)
             {
@@ -424,9 +424,9 @@ public sealed class TemplateRuntimeEngine
                     Style = new StyleNode
                     {
                         Font = watermark.Font,
-                        FontSize = watermark.FontSize ?? 72,
+                        FontSize = watermark.FontSize ?? WatermarkNode.DefaultFontSize,
                         Bold = watermark.Bold ?? true,
-                        Color = watermark.Color ?? "#40000000",
+                        Color = watermark.Color ?? WatermarkNode.DefaultColor,
                         Align = "Center"
                     }
                 });
@@ -506,15 +506,15 @@ public sealed class TemplateRuntimeEngine
 
     private bool EvaluateCondition(string condition, DataContext ctx, string jsonPath)
     {
-        var negate = condition.Trim();
+        var expression = condition.Trim();
         // Only one leading '!' is stripped. The rest is evaluated with the real evaluator, so
         // conditions resolve to actual values in analysis mode too.
-        bool not = negate.StartsWith('!');
-        if (not) negate = negate[1..];
-        bool truthy = Truthiness.IsTruthy(_bindingsForAssets.EvalString(negate, ctx, _bindingDiags, jsonPath), ctx.Culture);
+        bool negated = expression.StartsWith('!');
+        if (negated) expression = expression[1..];
+        bool truthy = Truthiness.IsTruthy(_bindingsForAssets.EvalString(expression, ctx, _bindingDiags, jsonPath), ctx.Culture);
         // Exclusive-or with the negation flag: a truthy value with "!" gives false, and a falsy
         // one with "!" gives true.
-        return truthy != not;
+        return truthy != negated;
     }
 
     // --- Repeat & iterace položek -----------------------------------------
@@ -572,7 +572,7 @@ public sealed class TemplateRuntimeEngine
             return ctx;
         }
 
-        return ctx.WithLocal("loop", LoopVariable.Create(index0, count));
+        return ctx.WithLocal(LoopVariable.Name, LoopVariable.Create(index0, count));
     }
 
     private SortSpec? GetSortSpec(string sortBy, string sortPath)
@@ -1247,20 +1247,20 @@ public sealed class TemplateRuntimeEngine
         }
 
         var size = node.SizeMm is { } s && s > 0 ? s : DefaultSymbolSizeMm(style);
-        var icon = IconSource.FindIcon(name, variant, version);
-        var glyph = icon.Glyph;
+        var lookup = IconSource.FindIcon(name, variant, version);
+        var glyph = lookup.Glyph;
         // A missing glyph emits an empty square symbol of the given size, so the space is kept.
         if (glyph is null)
         {
-            _bindingDiags.Add(BindingDiagnostic.Warning(icon.Message + " Vykreslí se prázdné místo.", path + ".name", "NRP040"));
+            _bindingDiags.Add(BindingDiagnostic.Warning(lookup.Message + " Vykreslí se prázdné místo.", path + ".name", "NRP040"));
             _sink.Symbol(style, new ResolvedSymbol("Icon", name, variant, string.Empty, size, size), elementId);
             return;
         }
 
-        if (icon.Status == IconLookupStatus.Approximated && icon.Message is not null)
+        if (lookup.Status == IconLookupStatus.Approximated && lookup.Message is not null)
         {
             // The warning points at .variant when a variant was given, otherwise at .version.
-            _bindingDiags.Add(BindingDiagnostic.Warning(icon.Message, (node.Variant is not null ? path + ".variant" : path + ".version"), "NRP041"));
+            _bindingDiags.Add(BindingDiagnostic.Warning(lookup.Message, (node.Variant is not null ? path + ".variant" : path + ".version"), "NRP041"));
         }
 
         // Height stays at size, and width follows the glyph's aspect ratio: 5 mm with a 640 × 512
@@ -1405,11 +1405,9 @@ public sealed class TemplateRuntimeEngine
         }
 
         // Čistá cesta se čte přímo z JsonElement, takže číslo projde do série beze změny.
-        if (ParseSourceExpression(trimmed, path) is PathExpr)
+        if (ParseSourceExpression(trimmed, path) is PathExpr pathExpr)
         {
-            // The second parse returns the cached entry, and the first call already reported its
-            // diagnostics for this path.
-            return new ChartValueSource(null, (PathExpr)ParseSourceExpression(trimmed, path)!);
+            return new ChartValueSource(null, pathExpr);
         }
 
         return new ChartValueSource("{{" + trimmed + "}}", null);
