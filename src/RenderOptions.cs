@@ -23,7 +23,7 @@ public sealed class RenderOptions
     public bool RenderBindingsAsExpressions { get; init; }
 
     /// <summary>Strop počtu různých C# výrazů v šabloně.</summary>
-    public int MaxCSharpExpressions { get; init; } = 2000;
+    public int MaxCSharpExpressions { get; init; } = Bindings.CSharpExpressionEvaluator.DefaultMaxCachedExpressions;
 
     /// <summary>Katalog ikon pro uzly Icon; null = bez katalogu.</summary>
     public IIconCatalog? Icons { get; init; }

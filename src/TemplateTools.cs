@@ -32,7 +32,7 @@ public sealed class TemplateTools : ITemplateTools
         ReportRenderer? renderer = null,
         TemplateDataContractAnalyzer? analyzer = null,
         TemplateSampleDataGenerator? generator = null,
-        int maxCSharpExpressions = 2000)
+        int maxCSharpExpressions = CSharpExpressionEvaluator.DefaultMaxCachedExpressions)
     {
         // Missing dependencies get default instances, so a parameterless instance works on its
         // own.

@@ -21,7 +21,7 @@ public sealed class BindingEvaluator : IBindingEvaluator
     /// <summary>
     /// Vytvoří výchozí vyhodnocovač s limity CSharpExpressionEvaluator.
     /// </summary>
-    public BindingEvaluator() : this(maxCSharpExpressions: 2000) { }
+    public BindingEvaluator() : this(maxCSharpExpressions: CSharpExpressionEvaluator.DefaultMaxCachedExpressions) { }
 
     /// <summary>Vytvoří vyhodnocovač s vlastními limity CSharpExpressionEvaluator.</summary>
     public BindingEvaluator(int maxCSharpExpressions) =>

@@ -17,7 +17,7 @@ public static class BindingExpressionParser
     /// </summary>
     private const char Apostrophe = '\'';
 
-    /// <summary>Character used inside single-quoted segment/argument literals.</summary>
+    /// <summary>Escape character inside quoted segment/argument literals.</summary>
     private const char Backslash = '\\';
 
     /// <summary>Invariant regex matching a standalone number literal (operands of "??" such as 0, 42, -0.5).</summary>
@@ -201,7 +201,7 @@ public static class BindingExpressionParser
             {
                 // A backslash skips the next character, so an escaped quote does not close the
                 // literal.
-                if (c == '\\')
+                if (c == Backslash)
                 {
                     i++;
                 }
@@ -213,7 +213,7 @@ public static class BindingExpressionParser
                 continue;
             }
 
-            if (c == '"' || c == '\'')
+            if (c == '"' || c == Apostrophe)
             {
                 quote = c;
                 continue;
@@ -283,7 +283,7 @@ public static class BindingExpressionParser
             return null;
         }
 
-        if (text[0] == '"' || text[0] == '\'')
+        if (text[0] == '"' || text[0] == Apostrophe)
         {
             if (!TryParseStringLiteral(text, out var value))
             {
@@ -324,7 +324,7 @@ public static class BindingExpressionParser
             var c = text[i];
             // A backslash takes the next character verbatim; "\n" yields "n", and no escape
             // sequences are translated.
-            if (c == '\\' && i + 1 < text.Length)
+            if (c == Backslash && i + 1 < text.Length)
             {
                 sb.Append(text[++i]);
             }

@@ -111,8 +111,7 @@ namespace NetReporter.Bindings
 							return true; // null
 						}
 						var idx = isLast ? count - 1 : 0;
-						var el = Element[idx];
-						result = Wrap(el);
+						result = Wrap(Element[idx]);
 						return true;
 					}
 			}

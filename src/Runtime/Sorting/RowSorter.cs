@@ -47,7 +47,7 @@ internal readonly struct SortValue
                 }
 
                 // Mimo rozsah decimal se zkusí double, jinak se hodnota řadí jako text.
-                return element.TryGetDouble(out var approx) && Math.Abs(approx) < 7.922816251426434E28
+                return element.TryGetDouble(out var approx) && Math.Abs(approx) < (double)decimal.MaxValue
                     ? new SortValue(SortValueKind.Number, number: (decimal)approx)
                     : FromText(element.GetRawText(), culture);
             case JsonValueKind.True:
@@ -78,8 +78,8 @@ internal readonly struct SortValue
         var s = value.Trim();
         // Number wins over date, so digit-only text sorts as a number even if it could read as a
         // date.
-        if ((NumberText.GroupsMatchCulture(s, culture.NumberFormat) && decimal.TryParse(s, FormatNumbers, culture, out var number))
-            || decimal.TryParse(s, FormatNumbers, CultureInfo.InvariantCulture, out number))
+        if ((NumberText.GroupsMatchCulture(s, culture.NumberFormat) && decimal.TryParse(s, NumberParseStyles, culture, out var number))
+            || decimal.TryParse(s, NumberParseStyles, CultureInfo.InvariantCulture, out number))
         {
             return new SortValue(SortValueKind.Number, number: number);
         }
@@ -93,7 +93,7 @@ internal readonly struct SortValue
         return new SortValue(SortValueKind.Text, text: s);
     }
 
-    private const NumberStyles FormatNumbers = NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite
+    private const NumberStyles NumberParseStyles = NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite
         | NumberStyles.AllowLeadingSign | NumberStyles.AllowTrailingSign | NumberStyles.AllowDecimalPoint
         | NumberStyles.AllowThousands | NumberStyles.AllowExponent;
 
