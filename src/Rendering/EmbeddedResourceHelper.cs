@@ -66,14 +66,14 @@ internal static class EmbeddedResourceHelper
         if (string.IsNullOrWhiteSpace(svg))
         {
             // Fallback to a basic SVG if the resource couldn't be loaded
-            return string.Concat("""
+            return """
 <?xml version="1.0" encoding="UTF-8"?>
 <svg xmlns="http://www.w3.org/2000/svg" viewBox="0 0 200 150">
   <rect fill="#f0f0f0" stroke="#cccccc" stroke-width="2" width="200" height="150"/>
   <text x="100" y="75" text-anchor="middle" font-family="Arial" font-size="14" fill="#999999">Obrázek nenalezen</text>
   <text x="100" y="95" text-anchor="middle" font-family="Arial" font-size="10" fill="#bbbbbb">Image not available</text>
 </svg>
-""");
+""";
         }
         return svg;
     }

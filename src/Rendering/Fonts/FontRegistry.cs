@@ -44,8 +44,8 @@ internal sealed class FontRegistry
     {
         // Each face's SHA-256 is sorted before hashing, so the same faces in any order give the
         // same family name. A face listed twice still counts twice.
-        var pairs = string.Join('\n', faces.Select(f => f.Sha256).Order(StringComparer.Ordinal));
-        var hash = SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(pairs));
+        var sortedHashes = string.Join('\n', faces.Select(f => f.Sha256).Order(StringComparer.Ordinal));
+        var hash = SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(sortedHashes));
         // Keeps the first 16 hex characters, which is 64 bits of the digest.
         return FamilyPrefix + Convert.ToHexStringLower(hash)[..16];
     }

@@ -46,7 +46,7 @@ internal sealed partial class RenderFonts
         if (meta?.Fonts is not { Count: > 0 } fonts) return None;
         // Keys ignore case, so aliases that differ only in case share one entry and the later one
         // wins.
-        var faces = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var families = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var htmlFaces = new List<HtmlFontFace>();
         // A limit of zero blocks all custom fonts. Each alias gets a warning and the result is
         // None.
@@ -101,7 +101,7 @@ internal sealed partial class RenderFonts
             }
             // The alias is mapped before the HTML size check, so PDF output still uses faces that
             // are left out of HTML.
-            faces[name] = family;
+            families[name] = family;
             if (!forHtml) continue;
             foreach (var face in collected)
             {
@@ -117,7 +117,7 @@ internal sealed partial class RenderFonts
             }
         }
         // Returns None when no alias loaded, even if warnings were added.
-        return faces.Count > 0 ? new RenderFonts(faces, htmlFaces) : None;
+        return families.Count > 0 ? new RenderFonts(families, htmlFaces) : None;
     }
 
     /// <summary>Alias z meta.assets: binding <c>{{ $.Assets.name }}</c> se nahradí

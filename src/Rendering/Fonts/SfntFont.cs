@@ -235,31 +235,31 @@ internal sealed partial class SfntFont
     private static byte[] BuildNameTable((int NameId, string Value)[] names)
     {
         var stored = new MemoryStream();
-        var StringOffset = new List<(int NameId, int Offset, int Length)>(names.Length);
+        var records = new List<(int NameId, int Offset, int Length)>(names.Length);
         foreach (var (id, value) in names)
         {
             var raw = Encoding.BigEndianUnicode.GetBytes(value);
-            StringOffset.Add((id, (int)stored.Length, raw.Length));
+            records.Add((id, (int)stored.Length, raw.Length));
             stored.Write(raw);
         }
 
-        var headerSize = 6 + 12 * StringOffset.Count;
+        var headerSize = 6 + 12 * records.Count;
         var table = new byte[headerSize + stored.Length];
         WriteU16(table, 0, 0);
-        WriteU16(table, 2, StringOffset.Count);
+        WriteU16(table, 2, records.Count);
         // Format 0 with no language-tag records, so the strings start right after the records. For
         // example, 5 records give 6 + 5 * 12 = 66.
         WriteU16(table, 4, headerSize);
-        for (var i = 0; i < StringOffset.Count; i++)
+        for (var i = 0; i < records.Count; i++)
         {
             var at = 6 + 12 * i;
             WriteU16(table, at, 3);      // Windows
             WriteU16(table, at + 2, 1);  // Unicode BMP
             // The same language ID that ReadNames ranks highest.
             WriteU16(table, at + 4, 0x0409);
-            WriteU16(table, at + 6, StringOffset[i].NameId);
-            WriteU16(table, at + 8, StringOffset[i].Length);
-            WriteU16(table, at + 10, StringOffset[i].Offset);
+            WriteU16(table, at + 6, records[i].NameId);
+            WriteU16(table, at + 8, records[i].Length);
+            WriteU16(table, at + 10, records[i].Offset);
         }
 
         stored.ToArray().CopyTo(table, headerSize);

@@ -47,7 +47,7 @@ internal static class SfntValidator
 
         if (!tables.ContainsKey(Tag("glyf"))) return null;
         var loca = Table("loca");
-        var glyf = Table("glyf").Length;
+        var glyfLength = Table("glyf").Length;
         // Short offsets (indexToLocFormat 0) are stored halved.
         var longOffsets = U16(head, 50) == 1;
         if (loca.Length < (glyphs + 1) * (longOffsets ? 4 : 2))
@@ -56,7 +56,7 @@ internal static class SfntValidator
         for (var i = 0; i <= glyphs; i++)
         {
             var offset = longOffsets ? U32(loca, 4 * i) : 2u * U16(loca, 2 * i);
-            if (offset < previous || offset > glyf)
+            if (offset < previous || offset > glyfLength)
                 return "písmo je poškozené (tabulka loca)";
             previous = offset;
         }

@@ -809,7 +809,7 @@ internal sealed class HtmlRenderSink : RenderSinkBase, IRenderSink
         ImageCore(style, dataUri, sizeMm, sizeMm, elementId, "Code2D");
     }
 
-    // QR platby (SPC/EPC) – <img> s SVG kódem a volitelným popiskem pod kódem.
+    // QR platby (SPAYD/EPC) – <img> s SVG kódem a volitelným popiskem pod kódem.
     public void PaymentQr(ResolvedStyle style, ResolvedPaymentQr qr, string? elementId = null)
     {
         // Without a payload nothing is rendered.
@@ -894,7 +894,7 @@ internal sealed class HtmlRenderSink : RenderSinkBase, IRenderSink
                 CssColor.Normalize(style.Color),
                 16f));
         // Without a size, the checkbox follows the font size.
-        var px = sizeMm.HasValue
+        var sizeCss = sizeMm.HasValue
             ? sizeMm.Value.ToString(CultureInfo.InvariantCulture) + "mm"
             : "1em";
 
@@ -907,7 +907,7 @@ internal sealed class HtmlRenderSink : RenderSinkBase, IRenderSink
         var cssStyle = new StringBuilder(BuildStyle(style, StyleTarget.Block))
             .Append($"display:inline-block;flex:0 0 auto;" +
                     $"align-self:{align};" +
-                    $"vertical-align:middle;width:{px};height:{px};")
+                    $"vertical-align:middle;width:{sizeCss};height:{sizeCss};")
             .ToString();
 
         var image = new XElement("img");

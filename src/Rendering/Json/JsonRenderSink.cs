@@ -881,10 +881,10 @@ internal sealed class JsonRenderSink : RenderSinkBase, IRenderSink
                 // The format comes from the URI path extension only, lowercased and without the
                 // dot. A path ending in "/img/logo.PNG" gives "png", and the query string is
                 // ignored. A path without an extension gives null.
-                var ext = Path.GetExtension(uri.AbsolutePath);
-                var remoteFormat = string.IsNullOrWhiteSpace(ext)
+                var remoteExtension = Path.GetExtension(uri.AbsolutePath);
+                var remoteFormat = string.IsNullOrWhiteSpace(remoteExtension)
                     ? null
-                    : ext.TrimStart('.').ToLowerInvariant();
+                    : remoteExtension.TrimStart('.').ToLowerInvariant();
                 return new JsonSourcePlaceholder
                 {
                     Source = src,
@@ -901,10 +901,10 @@ internal sealed class JsonRenderSink : RenderSinkBase, IRenderSink
         // "file-not-found".
         var probe = resources.ProbeLocalImage(src);
         var exists = probe == LocalImageProbe.Exists;
-        var ext2 = Path.GetExtension(src);
-        var localFormat = string.IsNullOrWhiteSpace(ext2)
+        var localExtension = Path.GetExtension(src);
+        var localFormat = string.IsNullOrWhiteSpace(localExtension)
             ? null
-            : ext2.TrimStart('.').ToLowerInvariant();
+            : localExtension.TrimStart('.').ToLowerInvariant();
         return new JsonSourcePlaceholder
         {
             Source = src,
@@ -1096,8 +1096,7 @@ internal sealed class JsonRenderSink : RenderSinkBase, IRenderSink
 
         // The table joins whatever scope is on top now, which may differ from the one open at
         // BeginTable.
-        var finalizedTable = _currentTable!.Node;
-        AddNode(finalizedTable);
+        AddNode(_currentTable!.Node);
         _currentTable = null;
     }
 

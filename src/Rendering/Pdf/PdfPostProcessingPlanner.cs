@@ -192,7 +192,7 @@ internal static class PdfPostProcessingPlanner
             {
                 diagnostics.Add(BindingDiagnostic.Warning(
                     "ISDOC se nevloží: šablona nemá sekci meta.document.isdoc, ze které by se doklad složil.",
-                    "$.meta.document.isdoc",
+                    IsdocTemplateBuilder.Path,
                     "NRP042"));
             }
             return;
@@ -202,7 +202,7 @@ internal static class PdfPostProcessingPlanner
         {
             diagnostics.Add(BindingDiagnostic.Warning(
                 "ISDOC (meta.document.isdoc) se do PDF nevloží: PDF/A-2b nepovoluje přílohy (PDF/A-3b ano).",
-                "$.meta.document.isdoc",
+                IsdocTemplateBuilder.Path,
                 "NRP037"));
             return;
         }
@@ -219,7 +219,7 @@ internal static class PdfPostProcessingPlanner
         {
             diagnostics.Add(BindingDiagnostic.Warning(
                 $"ISDOC ze šablony se nevloží: příloha '{attachment.FileName}' je už ve volbách renderu a má přednost.",
-                "$.meta.document.isdoc",
+                IsdocTemplateBuilder.Path,
                 "NRP042"));
             return;
         }

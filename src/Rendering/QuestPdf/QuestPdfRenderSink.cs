@@ -492,11 +492,11 @@ public sealed class QuestPdfRenderSink : RenderSinkBase, IRenderSink
                 return;
             }
 
-            var question = ResolveImage(container, src);
+            var image = ResolveImage(container, src);
 
-            if (question is not null)
+            if (image is not null)
             {
-                ApplyImageFit(question, style.ImageFit);
+                ApplyImageFit(image, style.ImageFit);
                 return;
             }
 
@@ -849,13 +849,13 @@ public sealed class QuestPdfRenderSink : RenderSinkBase, IRenderSink
     // Okraje: per-side barva (CSS-ekviv.). Layered: per-side přebil top-level border.
     private static IContainer ApplyBorders(IContainer container, ResolvedStyle style)
     {
-        var namedSides = style.BorderTop is null
+        var noPerSideBorders = style.BorderTop is null
             && style.BorderRight is null
             && style.BorderBottom is null
             && style.BorderLeft is null;
 
         // no per-side border → single solid border or none
-        if (namedSides && (style.Border is null || IsSolid(style.Border)))
+        if (noPerSideBorders && (style.Border is null || IsSolid(style.Border)))
         {
             return style.Border is not null
                 ? container.Border((float)style.Border.Width).BorderColor(style.Border.Color)
@@ -872,7 +872,7 @@ public sealed class QuestPdfRenderSink : RenderSinkBase, IRenderSink
         // Nesolidní okraje se kreslí zvláštní vrstvou.
         if (new[] { top, right, bottom, left }.Any(b => b is not null && b.Width > 0 && !IsSolid(b)))
         {
-            container = LineStyles.AddBorderLayer(container, ToStyle(top), ToStyle(right), ToStyle(bottom), ToStyle(left));
+            container = LineStyles.AddBorderLayer(container, ToBorderSide(top), ToBorderSide(right), ToBorderSide(bottom), ToBorderSide(left));
         }
 
         var groups = new[] { top, right, bottom, left }
@@ -920,7 +920,7 @@ public sealed class QuestPdfRenderSink : RenderSinkBase, IRenderSink
         LineStyles.Parse(border.LineStyle) == LineStyleKind.Solid;
 
     /// <summary>Převede border na <see cref="BorderSide"/> (null = bez okraje).</summary>
-    internal static BorderSide? ToStyle(BorderNode? border) =>
+    internal static BorderSide? ToBorderSide(BorderNode? border) =>
         border is not null && border.Width > 0 && LineStyles.Parse(border.LineStyle) is var kind and not LineStyleKind.None
             ? new BorderSide((float)border.Width, border.Color, kind)
             : null;

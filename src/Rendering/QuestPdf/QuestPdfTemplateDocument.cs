@@ -382,7 +382,7 @@ public sealed class QuestPdfTemplateDocument : IDocument, IDisposable
 
 	internal static PageSize ResolvePageSize(PageNode pageNode)
 	{
-		var landscape = string.Equals(pageNode.Orientation?.Trim(), "Landscape", StringComparison.OrdinalIgnoreCase);
+		var landscape = string.Equals(pageNode.Orientation?.Trim(), PageFormats.Landscape, StringComparison.OrdinalIgnoreCase);
 
 		// an explicit, complete width/height pair is a custom template size
 		if (PageFormats.IsCustom(pageNode.Size) && pageNode.WidthMm is > 0 && pageNode.HeightMm is > 0)
