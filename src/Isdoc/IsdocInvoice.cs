@@ -101,9 +101,9 @@ public sealed record IsdocInvoice
         // With no lines there are no recap pairs, so both sums are zero and the payable amount is
         // the deposits, negated.
         decimal subtotal = summaries.Sum(s => s.Base);
-        decimal vatTotal = summaries.Sum(s => s.Total);
+        decimal taxInclusive = summaries.Sum(s => s.Total);
         // Not clamped. Deposits larger than the total leave a negative payable amount.
-        decimal payable = vatTotal - PaidDeposits;
+        decimal payable = taxInclusive - PaidDeposits;
 
         decimal rounding = 0m;
 
@@ -118,6 +118,6 @@ public sealed record IsdocInvoice
             payable += rounding;
         }
 
-        return new IsdocTotals(summaries, subtotal, vatTotal, rounding, PaidDeposits, payable);
+        return new IsdocTotals(summaries, subtotal, taxInclusive, rounding, PaidDeposits, payable);
     }
 }

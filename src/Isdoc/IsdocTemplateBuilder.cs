@@ -55,8 +55,7 @@ internal static class IsdocTemplateBuilder
         ArgumentNullException.ThrowIfNull(root);
         ArgumentNullException.ThrowIfNull(diagnostics);
 
-        var composer = new Composer(bindings, root, diagnostics);
-        return composer.Compose(node);
+        return new Composer(bindings, root, diagnostics).Compose(node);
     }
 
     /// <summary>Číslo v textu → decimal: nejdřív podle kultury dat, potom invariantně.</summary>
@@ -67,9 +66,9 @@ internal static class IsdocTemplateBuilder
         var normalized = text.Replace(" ", string.Empty).Replace("\u00A0", string.Empty).Replace("\u202F", string.Empty);
         // The data culture is tried first with group separators allowed, so under a comma-decimal
         // culture "1.234,50" reads as 1234.50.
-        var hard = NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign
+        var cultureStyles = NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign
                    | NumberStyles.AllowTrailingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent;
-        if (NumberText.GroupsMatchCulture(normalized, culture.NumberFormat) && decimal.TryParse(normalized, hard, culture, out value))
+        if (NumberText.GroupsMatchCulture(normalized, culture.NumberFormat) && decimal.TryParse(normalized, cultureStyles, culture, out value))
         {
             return true;
         }

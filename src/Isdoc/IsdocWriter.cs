@@ -269,23 +269,23 @@ public static class IsdocWriter
             w.WriteStartElement("TaxTotal", Namespace);
             // There is one TaxSubTotal per rate summary. When the invoice has no summaries, only
             // the overall TaxAmount is written.
-            foreach (IsdocVatSummary rate in totals.VatSummaries)
+            foreach (IsdocVatSummary summary in totals.VatSummaries)
             {
                 w.WriteStartElement("TaxSubTotal", Namespace);
-                Element("TaxableAmount", IsdocAmounts.Number(rate.Base));
-                Element("TaxAmount", IsdocAmounts.Number(rate.Vat));
-                Element("TaxInclusiveAmount", IsdocAmounts.Number(rate.Total));
+                Element("TaxableAmount", IsdocAmounts.Number(summary.Base));
+                Element("TaxAmount", IsdocAmounts.Number(summary.Vat));
+                Element("TaxInclusiveAmount", IsdocAmounts.Number(summary.Total));
                 // v1 issues full invoices only, so nothing is claimed against an earlier trigger event.
                 Element("AlreadyClaimedTaxableAmount", IsdocAmounts.Number(0m));
                 Element("AlreadyClaimedTaxAmount", IsdocAmounts.Number(0m));
                 Element("AlreadyClaimedTaxInclusiveAmount", IsdocAmounts.Number(0m));
                 // With nothing already claimed, each difference equals the full amount for the
                 // rate.
-                Element("DifferenceTaxableAmount", IsdocAmounts.Number(rate.Base));
-                Element("DifferenceTaxAmount", IsdocAmounts.Number(rate.Vat));
-                Element("DifferenceTaxInclusiveAmount", IsdocAmounts.Number(rate.Total));
+                Element("DifferenceTaxableAmount", IsdocAmounts.Number(summary.Base));
+                Element("DifferenceTaxAmount", IsdocAmounts.Number(summary.Vat));
+                Element("DifferenceTaxInclusiveAmount", IsdocAmounts.Number(summary.Total));
                 w.WriteStartElement("TaxCategory", Namespace);
-                Element("Percent", Percent(rate.Rate));
+                Element("Percent", Percent(summary.Rate));
                 Element("TaxScheme", "VAT");
                 Element("VATApplicable", Bool(invoice.VatApplicable));
                 w.WriteEndElement();

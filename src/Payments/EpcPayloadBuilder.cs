@@ -44,17 +44,17 @@ internal static class EpcPayloadBuilder
         {
             Report(new PaymentQrProblem("recipientName", "EPC QR kód vyžaduje jméno příjemce.", true));
         }
-        else if (recipientName.Length > 70)
+        else if (recipientName.Length > PaymentQrChecks.EpcNameMaxLength)
         {
-            recipientName = PaymentQrChecks.Truncate(recipientName, 70);
-            problems.Add(new PaymentQrProblem("recipientName", $"Jméno příjemce bylo zkráceno na {70} znaků (limit EPC).", false));
+            recipientName = PaymentQrChecks.Truncate(recipientName, PaymentQrChecks.EpcNameMaxLength);
+            problems.Add(new PaymentQrProblem("recipientName", $"Jméno příjemce bylo zkráceno na {PaymentQrChecks.EpcNameMaxLength} znaků (limit EPC).", false));
         }
 
         string message = PaymentQrChecks.CleanText(input.Message);
-        if (message.Length > 140)
+        if (message.Length > PaymentQrChecks.EpcMessageMaxLength)
         {
-            message = PaymentQrChecks.Truncate(message, 140);
-            problems.Add(new PaymentQrProblem("message", $"Zpráva byla zkrácena na {140} znaků (limit EPC).", false));
+            message = PaymentQrChecks.Truncate(message, PaymentQrChecks.EpcMessageMaxLength);
+            problems.Add(new PaymentQrProblem("message", $"Zpráva byla zkrácena na {PaymentQrChecks.EpcMessageMaxLength} znaků (limit EPC).", false));
         }
 
         // Checked after truncation: a reference and a non-empty message may not appear together.

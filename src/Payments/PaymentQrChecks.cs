@@ -360,10 +360,10 @@ internal static class PaymentQrChecks
     }
 
     /// <summary>Nepovinná notifikace (telefon nebo e-mail); chyba ji vynechá, nezastaví.</summary>
-    public static PaymentQrProblem? CheckNotification(string? type, string? address, out string? nt, out string? nta)
+    public static PaymentQrProblem? CheckNotification(string? type, string? address, out string? notificationType, out string? notificationAddress)
     {
-        nt = null;
-        nta = null;
+        notificationType = null;
+        notificationAddress = null;
 
         var rawType = type?.Trim() ?? string.Empty;
         var rawAddress = address?.Trim() ?? string.Empty;
@@ -395,9 +395,9 @@ internal static class PaymentQrChecks
 
         // Spaces are removed only from phone numbers, so "+12 345" is checked and emitted as
         // "+12345".
-        var address2 = channel == 'P' ? rawAddress.Replace(" ", string.Empty, StringComparison.Ordinal) : rawAddress;
+        var normalizedAddress = channel == 'P' ? rawAddress.Replace(" ", string.Empty, StringComparison.Ordinal) : rawAddress;
         // 320 is 64 + 1 + 255, the most the two parts can add up to.
-        var shapeOk = channel == 'P' ? PhoneShape.IsMatch(address2) : address2.Length <= 320 && EmailShape.IsMatch(address2);
+        var shapeOk = channel == 'P' ? PhoneShape.IsMatch(normalizedAddress) : normalizedAddress.Length <= 320 && EmailShape.IsMatch(normalizedAddress);
         if (!shapeOk)
         {
             return new PaymentQrProblem("notificationAddress", channel == 'P'
@@ -405,8 +405,8 @@ internal static class PaymentQrChecks
                 : $"E-mail '{rawAddress}' nemá platný tvar (nejvýše 64 znaků před @ a 255 za ním, bez mezer a *); notifikace vynechána.", false);
         }
 
-        nt = channel.ToString();
-        nta = address2;
+        notificationType = channel.ToString();
+        notificationAddress = normalizedAddress;
         return null;
     }
 

@@ -123,8 +123,8 @@ internal static class PaymentQrStaticValidator
 
         // Limits are SPAYD 60/35 and EPC 140/70. They are measured on the cleaned text, as
         // TextLength does.
-        int messageLimit = standard == PaymentQrStandard.Spayd ? 60 : 140;
-        int nameLimit = standard == PaymentQrStandard.Spayd ? 35 : 70;
+        int messageLimit = standard == PaymentQrStandard.Spayd ? PaymentQrChecks.SpaydMessageMaxLength : PaymentQrChecks.EpcMessageMaxLength;
+        int nameLimit = standard == PaymentQrStandard.Spayd ? PaymentQrChecks.SpaydNameMaxLength : PaymentQrChecks.EpcNameMaxLength;
 
         var message = Get("message");
         if (message != null && TextLength(message, standard) > messageLimit)

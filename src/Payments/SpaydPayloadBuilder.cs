@@ -45,8 +45,8 @@ internal static class SpaydPayloadBuilder
         Take(PaymentQrChecks.CheckRetryDays(input.RetryDays, out var retryDays));
 
         // Fit never blocks. Truncation only adds a warning.
-        string? message = Fit("message", input.Message, 60, problems);
-        string? recipient = Fit("recipientName", input.RecipientName, 35, problems);
+        string? message = Fit("message", input.Message, PaymentQrChecks.SpaydMessageMaxLength, problems);
+        string? recipient = Fit("recipientName", input.RecipientName, PaymentQrChecks.SpaydNameMaxLength, problems);
 
         if (blocked)
             return new PaymentQrResult(null, problems);
@@ -78,14 +78,14 @@ internal static class SpaydPayloadBuilder
         });
 
         // Gives e.g. "SPD*1.0*ACC:X*CC:CZK".
-        string value2 = "SPD*1.0*" + string.Join('*', entries.Select(static e => e.key + ":" + e.value));
+        string payload = "SPD*1.0*" + string.Join('*', entries.Select(static e => e.key + ":" + e.value));
 
         // The CRC covers the whole string built so far and is appended after sorting, so it always
         // stays last.
         if (input.Crc32)
-            value2 += "*CRC32:" + Crc32Checksum.ComputeHex(value2);
+            payload += "*CRC32:" + Crc32Checksum.ComputeHex(payload);
 
-        return new PaymentQrResult(value2, problems);
+        return new PaymentQrResult(payload, problems);
     }
 
     /// <summary>
