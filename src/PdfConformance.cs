@@ -3,7 +3,7 @@ using NetReporter.Common;
 namespace NetReporter;
 
 /// <summary>
-/// PDF 準拠モード。<see cref="PdfOptions.Conformance"/> で指定する。
+/// PDF 準拠モード。<see cref="RenderOptions.PdfConformance"/> で指定する。
 /// </summary>
 public enum PdfConformance
 {

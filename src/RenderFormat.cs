@@ -1,8 +1,8 @@
 namespace NetReporter;
 
 /// <summary>
-/// レンダリング出力フォーマット。<see cref="RenderOptions.OutputFormat"/> で指定し、
-/// <see cref="RenderResult.Content"/> の返却形式を決定する。既定は <see cref="Pdf"/>。
+/// レンダリング出力フォーマット。<see cref="RenderOptions.Format"/> で指定し、
+/// <see cref="IReportRenderer.RenderAsync(Stream, Stream, RenderOptions, CancellationToken)"/> の返却形式を決定する。既定は <see cref="Pdf"/>。
 /// </summary>
 public enum RenderFormat
 {

@@ -405,20 +405,20 @@ public sealed class ReportRenderer : IReportRenderer
                     await resources.PrefetchAsync(templateJson, dataJson, prefetchDiag, cancellationToken);
                     BindingDiagnosticCollector.Report(diagnostics, prefetchDiag, 0, _logger);
                 }
-                var realFontNames = new List<BindingDiagnostic>();
+                var fontDiagnostics = new List<BindingDiagnostic>();
                 // The shared registry is static, so loaded fonts are reused across renders. HTML
                 // face data is built only for HTML output.
                 var fonts = RenderFonts.Load(
                     template.Meta,
                     resources,
-                    realFontNames,
+                    fontDiagnostics,
                     forHtml: format == RenderFormat.Html,
                     registry: FontRegistry.Shared,
                     logger: _logger,
                     cancellationToken: cancellationToken);
-                if (realFontNames.Count > 0)
+                if (fontDiagnostics.Count > 0)
                 {
-                    BindingDiagnosticCollector.Report(diagnostics, realFontNames, 0, _logger);
+                    BindingDiagnosticCollector.Report(diagnostics, fontDiagnostics, 0, _logger);
                 }
                 var styles = new StyleResolver(template.Styles, template.Meta?.Palette, fonts.Families);
                 var inputs = new RenderInputs(
@@ -472,7 +472,7 @@ public sealed class ReportRenderer : IReportRenderer
             }
             finally
             {
-                ((IDisposable)session).Dispose();
+                session.Dispose();
             }
         }
         catch (Exception ex)

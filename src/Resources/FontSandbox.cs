@@ -48,7 +48,7 @@ internal sealed class FontSandbox
         }
         using (process)
         {
-            var output = process.StandardOutput.ReadToEndAsync();
+            var outputTask = process.StandardOutput.ReadToEndAsync();
             _ = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(Timeout))
             {
@@ -59,7 +59,7 @@ internal sealed class FontSandbox
             // (a crash included) is a failed load.
             return process.ExitCode switch
             {
-                0 when output.Result.Trim().Length > 0 => new FontProbeResult(FontProbeStatus.Usable),
+                0 when outputTask.Result.Trim().Length > 0 => new FontProbeResult(FontProbeStatus.Usable),
                 0 or 1 => new FontProbeResult(FontProbeStatus.Rejected, "obsah není písmo, které jde načíst"),
                 _ => new FontProbeResult(FontProbeStatus.Failed, "načtení písma v odděleném procesu selhalo"),
             };

@@ -366,13 +366,13 @@ public sealed partial class StyleResolver : IStyleResolver
         }
 
         var rowStyle = GetRawStyle(rowStyleRef);
-        var cellStyleResolved = GetRawStyle(cellStyleRef);
+        var namedCellStyle = GetRawStyle(cellStyleRef);
         // Refs that resolve to no style are keyed as null, so an unknown name shares an entry with
         // no name at all.
         var cacheKey = (
             baseStyle,
             rowStyle == null ? null : rowStyleRef,
-            cellStyleResolved == null ? null : cellStyleRef,
+            namedCellStyle == null ? null : cellStyleRef,
             cellStyle);
         if (_tableCellOverlayCache.TryGetValue(cacheKey, out var cached))
         {
@@ -382,7 +382,7 @@ public sealed partial class StyleResolver : IStyleResolver
         // Row, then named cell style, then inline cell style. Each later one is merged over the
         // previous result.
         var resolved = StyleMerger.Merge(baseStyle, rowStyle);
-        resolved = StyleMerger.Merge(resolved, cellStyleResolved);
+        resolved = StyleMerger.Merge(resolved, namedCellStyle);
         resolved = StyleMerger.Merge(resolved, cellStyle);
         resolved = ApplyPalette(EnsureBorderPadding(resolved));
         _tableCellOverlayCache[cacheKey] = resolved;
