@@ -383,9 +383,9 @@ internal sealed class TemplateDocumentBuilder
 
 		// isdoc: vlastní parser IsdocMetaParser
 		IsdocMetaNode? isdoc = null;
-		if (doc.TryGetProperty("isdoc", out JsonElement idEl) && idEl.ValueKind != JsonValueKind.Null)
+		if (doc.TryGetProperty("isdoc", out JsonElement isdocEl) && isdocEl.ValueKind != JsonValueKind.Null)
 		{
-			isdoc = IsdocMetaParser.Parse(idEl, diags);
+			isdoc = IsdocMetaParser.Parse(isdocEl, diags);
 		}
 
 		DocumentMetaNode node = new DocumentMetaNode
@@ -537,14 +537,14 @@ internal sealed class TemplateDocumentBuilder
 
 	private static LetterheadNode? TryParseLetterhead(JsonElement pageEl, List<Diagnostic> diags)
 	{
-		if (!pageEl.TryGetProperty("letterhead", out JsonElement hdEl) || hdEl.ValueKind != JsonValueKind.Object)
+		if (!pageEl.TryGetProperty("letterhead", out JsonElement letterheadEl) || letterheadEl.ValueKind != JsonValueKind.Object)
 		{
 			return null;
 		}
 
 		// A letterhead without a string src is dropped silently; only a blank string src is an
 		// error.
-		if (!hdEl.TryGetProperty("src", out JsonElement srcEl) || srcEl.ValueKind != JsonValueKind.String)
+		if (!letterheadEl.TryGetProperty("src", out JsonElement srcEl) || srcEl.ValueKind != JsonValueKind.String)
 		{
 			return null;
 		}
@@ -559,7 +559,7 @@ internal sealed class TemplateDocumentBuilder
 		}
 
 		LetterheadPages pages = LetterheadPages.All;
-		if (hdEl.TryGetProperty("pages", out JsonElement pagesEl) && pagesEl.ValueKind == JsonValueKind.String)
+		if (letterheadEl.TryGetProperty("pages", out JsonElement pagesEl) && pagesEl.ValueKind == JsonValueKind.String)
 		{
 			string? name = pagesEl.GetString()?.Trim();
 			// pages is matched against the enum names, trimmed and ignoring case. An unknown or
@@ -605,7 +605,7 @@ internal sealed class TemplateDocumentBuilder
 		}
 
 		// Both bounds are inclusive: 10 and 5000 pass, while 9.9 and 5000.1 fail.
-		if (value < 10m || value > 5000m)
+		if (value < PageFormats.MinDimensionMm || value > PageFormats.MaxDimensionMm)
 		{
 			diags.Add(new Diagnostic(DiagnosticSeverity.Error,
 				$"'{prop}' musí být v rozsahu 10–5000 mm (zadáno {value}).",
@@ -1562,8 +1562,7 @@ internal sealed class TemplateDocumentBuilder
 		foreach (JsonProperty cell in cellsEl.EnumerateObject())
 		{
 			string cellPath = $"{cellsPath}.{cell.Name}";
-			JsonElement cellOwner = cell.Value;
-			if (cellOwner.ValueKind != JsonValueKind.Object)
+			if (cell.Value.ValueKind != JsonValueKind.Object)
 			{
 				diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Buňka tabulky musí být objekt s vlastností 'text' (očekáván typ 'object').", cellPath, nodeId, "NRP014"));
 				continue;
@@ -1578,38 +1577,36 @@ internal sealed class TemplateDocumentBuilder
 
 			foreach (JsonProperty cellProp in cell.Value.EnumerateObject())
 			{
-				string umbrella = $"{cellPath}.{cellProp.Name}";
+				string propertyPath = $"{cellPath}.{cellProp.Name}";
 				if (cellProp.NameEquals("text"))
 				{
 					textEl = cellProp.Value;
 					if (textEl.ValueKind != JsonValueKind.String)
 					{
-						diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Očekáván typ 'string'.", umbrella, nodeId, "NRP014"));
+						diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Očekáván typ 'string'.", propertyPath, nodeId, "NRP014"));
 					}
 				}
 				else if (cellProp.NameEquals("styleRef") || cellProp.NameEquals("format"))
 				{
-					textEl = cellProp.Value;
-					if (textEl.ValueKind != JsonValueKind.String)
+					if (cellProp.Value.ValueKind != JsonValueKind.String)
 					{
-						diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Očekáván typ 'string'.", umbrella, nodeId, "NRP014"));
+						diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Očekáván typ 'string'.", propertyPath, nodeId, "NRP014"));
 					}
 				}
 				else if (cellProp.NameEquals("style"))
 				{
-					textEl = cellProp.Value;
-					if (textEl.ValueKind != JsonValueKind.Object)
+					if (cellProp.Value.ValueKind != JsonValueKind.Object)
 					{
-						diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Očekáván typ 'object'.", umbrella, nodeId, "NRP014"));
+						diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Očekáván typ 'object'.", propertyPath, nodeId, "NRP014"));
 					}
 					else
 					{
-						CheckStyleConflict(cellProp.Value, umbrella, nodeId, diags);
+						CheckStyleConflict(cellProp.Value, propertyPath, nodeId, diags);
 					}
 				}
 				else if (cellProp.NameEquals("colSpan"))
 				{
-					CheckTableCellColSpan(cellProp.Value, umbrella, nodeId, diags);
+					CheckTableCellColSpan(cellProp.Value, propertyPath, nodeId, diags);
 				}
 				else
 				{
@@ -1622,7 +1619,7 @@ internal sealed class TemplateDocumentBuilder
 					diags.Add(new Diagnostic(
 						cellPropSeverity,
 						$"Vlastnost '{cellProp.Name}' není v buňce tabulky podporovaná (buňka má jen text, styleRef, style, format a colSpan){ignored}.{NameSuggester.Hint(cellProp.Name, TableCellProperties)}",
-						umbrella,
+						propertyPath,
 						nodeId,
 						"NRP013"));
 				}
