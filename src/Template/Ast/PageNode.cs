@@ -135,10 +135,10 @@ namespace NetReporter.Template.Ast
 
             // Sides are sorted, so either input order gives the same result; square pages come
             // back unchanged.
-            var short_ = Width <= Height ? Width : Height;
-            var long_ = Width <= Height ? Height : Width;
+            var shortSide = Width <= Height ? Width : Height;
+            var longSide = Width <= Height ? Height : Width;
 
-            return landscape ? new PageDimensionsMm(long_, short_) : new PageDimensionsMm(short_, long_);
+            return landscape ? new PageDimensionsMm(longSide, shortSide) : new PageDimensionsMm(shortSide, longSide);
         }
     }
 }

@@ -263,7 +263,7 @@ internal sealed class BindingUsageWalker
         }
 
         _depth++;
-        string? previousNode = _nodeId;
+        string? previousNodeId = _nodeId;
         // An empty Guid means the node has no id, and its diagnostics carry none.
         _nodeId = node.Id == Guid.Empty ? null : node.Id.ToString();
         try
@@ -284,7 +284,7 @@ internal sealed class BindingUsageWalker
         }
         finally
         {
-            _nodeId = previousNode;
+            _nodeId = previousNodeId;
             _depth--;
         }
     }
@@ -661,15 +661,15 @@ internal sealed class BindingUsageWalker
             return;
         }
 
-        ShapeNode? loop = null;
+        ShapeNode? alias = null;
         // For alias paths the observer also gets the alias node the path starts from; root paths
         // get null.
         if (expression.Root == PathRoot.Local && scope.TryGetIgnoreCase(expression.RootName, out LocalEntry entry))
         {
-            loop = entry.Node;
+            alias = entry.Node;
         }
 
-        SiteObserver(new BindingSite(jsonPath, expression, node, loop));
+        SiteObserver(new BindingSite(jsonPath, expression, node, alias));
     }
 
     internal void Use(ShapeNode node, string path, string? format = null, UsageKind kind = UsageKind.None, DataFieldHint hint = DataFieldHint.None)

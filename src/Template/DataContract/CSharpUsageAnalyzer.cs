@@ -176,8 +176,8 @@ internal sealed class CSharpUsageAnalyzer
 
         // `sums["Amount"]` is handled the same as `sums.Amount`.
         if ( receiver is { Synthetic: SyntheticKind.Sums } && arguments.Count == 1 &&
-             arguments[0].Expression is LiteralExpressionSyntax l0 && l0.Token.Value is string sums )
-            return _walker.NumericRowField( receiver.Target, sums, context.Path );
+             arguments[0].Expression is LiteralExpressionSyntax l0 && l0.Token.Value is string fieldName )
+            return _walker.NumericRowField( receiver.Target, fieldName, context.Path );
 
         if ( receiver is null || receiver.Synthetic != SyntheticKind.None )
         {
@@ -217,17 +217,17 @@ internal sealed class CSharpUsageAnalyzer
                 return receiver is null ? null : Property( receiver, binding.Name.Identifier.Text, context );
             case ElementBindingExpressionSyntax:
                 return receiver?.Synthetic == SyntheticKind.None ? receiver.GetOrAddItems() : null;
-            case MemberAccessExpressionSyntax code:
+            case MemberAccessExpressionSyntax memberAccess:
             {
-                var resolved = EvalBinding( code.Expression, receiver, context );
-                return resolved is null ? null : Property( resolved, code.Name.Identifier.Text, context );
+                var resolved = EvalBinding( memberAccess.Expression, receiver, context );
+                return resolved is null ? null : Property( resolved, memberAccess.Name.Identifier.Text, context );
             }
             case InvocationExpressionSyntax invocation when invocation.Expression is MemberBindingExpressionSyntax method:
                 return CollectionMethod( method.Name.Identifier.Text, receiver, invocation.ArgumentList.Arguments, context );
-            case InvocationExpressionSyntax invocation when invocation.Expression is MemberAccessExpressionSyntax code2:
+            case InvocationExpressionSyntax invocation when invocation.Expression is MemberAccessExpressionSyntax memberAccess:
             {
-                var resolved = EvalBinding( code2.Expression, receiver, context );
-                return CollectionMethod( code2.Name.Identifier.Text, resolved, invocation.ArgumentList.Arguments, context );
+                var resolved = EvalBinding( memberAccess.Expression, receiver, context );
+                return CollectionMethod( memberAccess.Name.Identifier.Text, resolved, invocation.ArgumentList.Arguments, context );
             }
             case ConditionalAccessExpressionSyntax conditional:
             {
@@ -256,8 +256,8 @@ internal sealed class CSharpUsageAnalyzer
             return _walker.ResolvePath( path, context.Scope, context.Path );
         }
 
-        if ( invocation.Expression is IdentifierNameSyntax fce )
-            return GlobalFunction( fce.Identifier.Text, arguments, context, usage );
+        if ( invocation.Expression is IdentifierNameSyntax functionName )
+            return GlobalFunction( functionName.Identifier.Text, arguments, context, usage );
 
         if ( invocation.Expression is MemberAccessExpressionSyntax { Expression: IdentifierNameSyntax owner } qualified )
         {
@@ -491,10 +491,10 @@ internal sealed class CSharpUsageAnalyzer
                 if ( arguments.Count > 1 && arguments[1].Expression is LiteralExpressionSyntax l &&
                      l.Token.Value is string path && path.Length > 0 )
                 {
-                    ShapeNode lang = items;
+                    ShapeNode field = items;
                     foreach ( var segment in path.Split( '.', StringSplitOptions.RemoveEmptyEntries ) )
-                        lang = lang.GetOrAddProperty( segment );
-                    _walker.Use( lang, context.Path, kind: UsageKind.Number );
+                        field = field.GetOrAddProperty( segment );
+                    _walker.Use( field, context.Path, kind: UsageKind.Number );
                 }
                 else
                 {
@@ -536,9 +536,9 @@ internal sealed class CSharpUsageAnalyzer
             {
                 // A text operand on either side makes `+` a string concatenation.
                 var text = ContainsText( binary.Left ) || ContainsText( binary.Right );
-                var any = text ? UsageKind.None : UsageKind.Number;
-                Value( binary.Left, context, any );
-                Value( binary.Right, context, any );
+                var operandUsage = text ? UsageKind.None : UsageKind.Number;
+                Value( binary.Left, context, operandUsage );
+                Value( binary.Right, context, operandUsage );
                 return null;
             }
             case SyntaxKind.SubtractExpression:

@@ -79,7 +79,7 @@ internal sealed class SampleValueFactory
                                  && char.ToUpperInvariant(format[0]) == 'P'
                 ? Decimal(0.21m) : Decimal(21m),
             NameCategory.Quantity => index + 1,
-            _ => Decimal(100m + (index + 1) * 40m + Stable(name) % 30),
+            _ => Decimal(100m + (index + 1) * 40m + StableHash(name) % 30),
         };
     }
 
@@ -89,7 +89,7 @@ internal sealed class SampleValueFactory
     /// FNV-1a over UTF-16 code units. Unlike string.GetHashCode, it gives the same value in every
     /// process.
     /// </summary>
-    private static int Stable(string text)
+    private static int StableHash(string text)
     {
         uint hash = 2166136261;
         foreach (var ch in text)

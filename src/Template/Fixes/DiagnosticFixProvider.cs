@@ -276,10 +276,10 @@ public static partial class DiagnosticFixProvider
     // NRP022 — нет ячейки для колонки: добавить ячейку с текстом из одноимённого поля строки.
     private static QuickFix[] AddTableCell(JsonNode root, Diagnostic diagnostic, PathSegment[] path)
     {
-        Match key = CellMessageRegex().Match(diagnostic.Message);
-        if (!key.Success || JsonPathAccess.Resolve(root, path) is not JsonObject cells) return [];
+        Match match = CellMessageRegex().Match(diagnostic.Message);
+        if (!match.Success || JsonPathAccess.Resolve(root, path) is not JsonObject cells) return [];
 
-        var column = key.Groups["key"].Value;
+        var column = match.Groups["key"].Value;
         if (column.Length == 0 || cells.Any(c => string.Equals(c.Key, column, StringComparison.OrdinalIgnoreCase)))
             return [];
 
@@ -304,8 +304,8 @@ public static partial class DiagnosticFixProvider
             return false;
         }
 
-        string alias = JsonPathAccess.Resolve(root, path, path.Length - 1) is JsonObject bind &&
-                       bind["as"] is JsonValue av &&
+        string alias = JsonPathAccess.Resolve(root, path, path.Length - 1) is JsonObject rows &&
+                       rows["as"] is JsonValue av &&
                        av.TryGetValue<string>(out string? a) &&
                        !string.IsNullOrWhiteSpace(a)
             ? a.Trim()

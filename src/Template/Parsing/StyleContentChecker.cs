@@ -357,10 +357,10 @@ internal sealed class StyleContentChecker
         if (chartEl.TryGetProperty("series", out var series) && series.ValueKind == JsonValueKind.Array)
         {
             var index = 0;
-            foreach (var serie in series.EnumerateArray())
+            foreach (var seriesItem in series.EnumerateArray())
             {
-                if (serie.ValueKind == JsonValueKind.Object &&
-                    serie.TryGetProperty("color", out var color))
+                if (seriesItem.ValueKind == JsonValueKind.Object &&
+                    seriesItem.TryGetProperty("color", out var color))
                 {
                     CheckChartColor(color, $"{path}.series[{index}].color", nodeId, palette, diags);
                 }

@@ -430,7 +430,7 @@ public sealed class TemplateParser
 
     private Node ApplyCommon(Node node, JsonElement el, string path)
     {
-        var updated = node with
+        return node with
         {
             Type = node.Type is { Length: > 0 } ? node.Type : el.GetOptionalString("type") ?? node.Type,
             StyleRef = el.GetOptionalString("styleRef"),
@@ -441,7 +441,6 @@ public sealed class TemplateParser
                 ? ParseRepeat(repeatEl, $"{path}.repeat")
                 : null
         };
-        return updated;
     }
 
     private RepeatNode ParseRepeat(JsonElement el, string path)
@@ -765,7 +764,7 @@ public sealed class TemplateParser
         if (colsEl.HasValue)
         {
             // Column keys are compared case-insensitively, matching the comparer of the cells map.
-            var keyDup = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var i = 0;
             foreach (var c in colsEl.Value.EnumerateArray())
             {
@@ -788,7 +787,7 @@ public sealed class TemplateParser
                 var align = c.GetOptionalString("align");
 
                 // A duplicate is reported, but the column is still added.
-                if (!keyDup.Add(key))
+                if (!seenKeys.Add(key))
                     _diags.Add(new Diagnostic(DiagnosticSeverity.Error, $"Duplicitní column key '{key}'.", $"{cpath}.key"));
 
                 columns.Add(new TableColumnNode { Key = key, Header = header, Width = width, Align = align });
@@ -810,14 +809,13 @@ public sealed class TemplateParser
         if (el.TryGetProperty("totalSummary", out var totalEl) && totalEl.ValueKind == JsonValueKind.Object)
             total = ParseTableSummary(totalEl, $"{path}.totalSummary");
 
-        var totalStyleRef = el.GetOptionalString("totalSummaryStyleRef");
         return new TableNode
         {
             Type = "Table",
             Columns = columns,
             HeaderStyleRef = el.GetOptionalString("headerStyleRef"),
             CellStyleRef = el.GetOptionalString("cellStyleRef"),
-            TotalSummaryStyleRef = totalStyleRef,
+            TotalSummaryStyleRef = el.GetOptionalString("totalSummaryStyleRef"),
             Rows = rows,
             Pagination = pagination,
             TotalSummary = total

@@ -424,14 +424,14 @@ public static class TemplateSchemaProvider
     /// Both the outer and the inner dictionaries ignore case, so "BOLD" resolves like "bold".
     /// </summary>
     private static Dictionary<string, IReadOnlyDictionary<string, string>> BuildEnumAliases(
-        Dictionary<string, Dictionary<string, string>>? dto)
+        Dictionary<string, Dictionary<string, string>>? enumAliases)
     {
         var result = new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
 
-        if (dto is null)
+        if (enumAliases is null)
             return result;
 
-        foreach (var (enumName, synonyms) in dto)
+        foreach (var (enumName, synonyms) in enumAliases)
             result[enumName] = new Dictionary<string, string>(synonyms, StringComparer.OrdinalIgnoreCase);
 
         return result;
