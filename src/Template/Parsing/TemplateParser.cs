@@ -428,6 +428,19 @@ public sealed class TemplateParser
         return ApplyCommon(node, el, path);
     }
 
+    /// <summary>
+    /// Names of a Text or HttpLink <c>styles</c> array. Empty names are dropped, and a non-string
+    /// item is reported by index and dropped.
+    /// </summary>
+    private List<string> ParseStyleNames(JsonElement stylesEl, string path) =>
+        stylesEl.EnumerateArray().Select((s, i) =>
+        {
+            if (s.ValueKind == JsonValueKind.String)
+                return s.GetString() ?? "";
+            _diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Položka musí být string.", $"{path}.styles[{i}]"));
+            return "";
+        }).Where(s => s.Length > 0).ToList();
+
     private Node ApplyCommon(Node node, JsonElement el, string path)
     {
         return node with
@@ -598,13 +611,7 @@ public sealed class TemplateParser
 
         IReadOnlyList<string>? styles = null;
         if (el.TryGetProperty("styles", out var sEl) && sEl.ValueKind == JsonValueKind.Array)
-            styles = sEl.EnumerateArray().Select((s, i) =>
-            {
-                if (s.ValueKind == JsonValueKind.String)
-                    return s.GetString() ?? "";
-                _diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Položka musí být string.", $"{path}.styles[{i}]"));
-                return "";
-            }).Where(s => s.Length > 0).ToList();
+            styles = ParseStyleNames(sEl, path);
 
         return new TextNode
         {
@@ -685,13 +692,7 @@ public sealed class TemplateParser
 
         IReadOnlyList<string>? styles = null;
         if (el.TryGetProperty("styles", out var sEl) && sEl.ValueKind == JsonValueKind.Array)
-            styles = sEl.EnumerateArray().Select((s, i) =>
-            {
-                if (s.ValueKind == JsonValueKind.String)
-                    return s.GetString() ?? "";
-                _diags.Add(new Diagnostic(DiagnosticSeverity.Error, "Položka musí být string.", $"{path}.styles[{i}]"));
-                return "";
-            }).Where(s => s.Length > 0).ToList();
+            styles = ParseStyleNames(sEl, path);
 
         return new HttpLinkNode
         {
